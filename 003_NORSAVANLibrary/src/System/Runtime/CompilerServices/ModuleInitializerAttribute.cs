@@ -1,0 +1,5 @@
+namespace System.Runtime.CompilerServices {
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class ModuleInitializerAttribute : Attribute {
+	}
+}

@@ -1,0 +1,31 @@
+using System;
+using System.Windows;
+using NORSAVAN.Model.Enums;
+
+namespace NORSAVAN.Presentation.Converters
+{
+	/// <summary>
+	/// Shows the element for the same orders as MarkActualThirdPositionConverter, otherwise
+	/// collapses it.
+	/// </summary>
+	public class MarkActualThirdVisibleConverter : ValueConverterBase
+	{
+		protected override object ConvertInternal(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			try
+			{
+				var campass = (MarkOrderEnum)value;
+				if (campass == MarkOrderEnum.ADSDT || campass == MarkOrderEnum.DEVSAT)
+				{
+					return Visibility.Visible;
+				}
+				return Visibility.Collapsed;
+			}
+			catch
+			{
+				// A value that is not a MarkOrderEnum gives null instead of a Visibility.
+				return null;
+			}
+		}
+	}
+}

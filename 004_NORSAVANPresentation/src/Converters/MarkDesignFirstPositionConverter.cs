@@ -1,0 +1,30 @@
+using System;
+using System.Windows;
+using NORSAVAN.Model.Enums;
+
+namespace NORSAVAN.Presentation.Converters
+{
+	/// <summary>
+	/// True when the order puts the design mark first: SATDEV or DEVSAT.
+	/// </summary>
+	public class MarkDesignFirstPositionConverter : ValueConverterBase
+	{
+		protected override object ConvertInternal(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			try
+			{
+				var campass = (MarkOrderEnum)value;
+				if (campass == MarkOrderEnum.SATDEV || campass == MarkOrderEnum.DEVSAT)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch
+			{
+				// A value that is not a MarkOrderEnum makes the cast throw and gives null.
+				return null;
+			}
+		}
+	}
+}

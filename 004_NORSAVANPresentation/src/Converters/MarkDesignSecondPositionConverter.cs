@@ -1,0 +1,30 @@
+using System;
+using System.Windows;
+using NORSAVAN.Model.Enums;
+
+namespace NORSAVAN.Presentation.Converters
+{
+	/// <summary>
+	/// True when the order puts the design mark second: SDTAD or ADSDT.
+	/// </summary>
+	public class MarkDesignSecondPositionConverter : ValueConverterBase
+	{
+		protected override object ConvertInternal(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			try
+			{
+				var campass = (MarkOrderEnum)value;
+				if (campass == MarkOrderEnum.SDTAD || campass == MarkOrderEnum.ADSDT)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch
+			{
+				// A value that is not a MarkOrderEnum makes the cast throw and gives null.
+				return null;
+			}
+		}
+	}
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Windows;
+using NORSAVAN.Model.Enums;
+
+namespace NORSAVAN.Presentation.Converters
+{
+	/// <summary>
+	/// True when the order puts the deviation mark first: ADSDT or DSDTA.
+	/// </summary>
+	public class MarkDeviationFirstPositionConverter : ValueConverterBase
+	{
+		protected override object ConvertInternal(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			try
+			{
+				var campass = (MarkOrderEnum)value;
+				if (campass == MarkOrderEnum.ADSDT || campass == MarkOrderEnum.DSDTA)
+				{
+					return true;
+				}
+				return false;
+			}
+			catch
+			{
+				// A value that is not a MarkOrderEnum makes the cast throw and gives null.
+				return null;
+			}
+		}
+	}
+}
