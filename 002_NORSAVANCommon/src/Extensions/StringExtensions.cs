@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace NORSAVAN.Common.Extensions
 {
@@ -59,5 +60,21 @@ namespace NORSAVAN.Common.Extensions
 				return false;
 			}
 		}
+
+        /// <summary>
+        /// True when the text holds a character a file name may not hold on Windows. Null holds none.
+        /// </summary>
+        public static bool ContainsInvalidChars(this string str)
+        {
+            return str != null && (str.IndexOfAny("<>:\"/\\|?*".ToCharArray()) >= 0 || str.Any(char.IsControl));
+        }
+
+        /// <summary>
+        /// True when the text holds a character a CAD layer name may not hold. Null holds none.
+        /// </summary>
+        public static bool ContainsInvalidCadChars(this string str)
+        {
+            return str != null && str.IndexOfAny("<>/\\\":;?*|,=`".ToCharArray()) >= 0;
+        }
     }
 }

@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.SATDEV || campass == MarkOrderEnum.DSDTA)
+				if (campass == MarkOrderEnum.DesignActualDeviation || campass == MarkOrderEnum.DeviationActualDesign)
 				{
 					return Visibility.Visible;
 				}

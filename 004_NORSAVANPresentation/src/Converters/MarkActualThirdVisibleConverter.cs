@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ADSDT || campass == MarkOrderEnum.DEVSAT)
+				if (campass == MarkOrderEnum.DeviationDesignActual || campass == MarkOrderEnum.DesignDeviationActual)
 				{
 					return Visibility.Visible;
 				}

@@ -14,7 +14,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.SATDEV || campass == MarkOrderEnum.DEVSAT)
+				if (campass == MarkOrderEnum.DesignActualDeviation || campass == MarkOrderEnum.DesignDeviationActual)
 				{
 					return true;
 				}

@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.SATDEV || campass == MarkOrderEnum.DEVSAT)
+				if (campass == MarkOrderEnum.DesignActualDeviation || campass == MarkOrderEnum.DesignDeviationActual)
 				{
 					return Visibility.Visible;
 				}

@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.SDTAD || campass == MarkOrderEnum.ADSDT)
+				if (campass == MarkOrderEnum.ActualDesignDeviation || campass == MarkOrderEnum.DeviationDesignActual)
 				{
 					return Visibility.Visible;
 				}

@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.TADSD || campass == MarkOrderEnum.DSDTA)
+				if (campass == MarkOrderEnum.ActualDeviationDesign || campass == MarkOrderEnum.DeviationActualDesign)
 				{
 					return Visibility.Visible;
 				}

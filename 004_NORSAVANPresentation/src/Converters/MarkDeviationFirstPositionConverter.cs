@@ -14,7 +14,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ADSDT || campass == MarkOrderEnum.DSDTA)
+				if (campass == MarkOrderEnum.DeviationDesignActual || campass == MarkOrderEnum.DeviationActualDesign)
 				{
 					return true;
 				}

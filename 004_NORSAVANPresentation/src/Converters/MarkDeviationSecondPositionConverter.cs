@@ -14,7 +14,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.TADSD || campass == MarkOrderEnum.DEVSAT)
+				if (campass == MarkOrderEnum.ActualDeviationDesign || campass == MarkOrderEnum.DesignDeviationActual)
 				{
 					return true;
 				}

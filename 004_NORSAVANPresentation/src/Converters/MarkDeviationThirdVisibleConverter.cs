@@ -15,7 +15,7 @@ namespace NORSAVAN.Presentation.Converters
 			try
 			{
 				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.SDTAD || campass == MarkOrderEnum.SATDEV)
+				if (campass == MarkOrderEnum.ActualDesignDeviation || campass == MarkOrderEnum.DesignActualDeviation)
 				{
 					return Visibility.Visible;
 				}

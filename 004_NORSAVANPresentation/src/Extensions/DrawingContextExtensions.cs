@@ -128,7 +128,7 @@ namespace NORSAVAN.Presentation.Extensions
 		/// Returns the radius only when an arrow offset is set; any non-zero offset, positive or
 		/// negative, gives the full radius.
 		/// </summary>
-		public static double GetCenterOffsetValue(double ArrowOffsetInternal, double CircleRadius)
+		public static double GetCenterOffsetValue(this double ArrowOffsetInternal, double CircleRadius)
 		{
 			if (ArrowOffsetInternal != 0.0)
 			{
