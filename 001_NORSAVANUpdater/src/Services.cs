@@ -17,7 +17,7 @@ namespace NORSAVAN.Updater
             // whole into memory.
             using (var client = new HttpClient { Timeout = TimeSpan.FromSeconds(10), MaxResponseContentBufferSize = 65536 })
             {
-                var data = await client.GetByteArrayAsync("https://garvolio.example/site/program-version?app_code=3578").ConfigureAwait(false);
+                var data = await client.GetByteArrayAsync((Environment.GetEnvironmentVariable("NORSAVAN_UPDATE_SITE") ?? "https://garvolio.example") + "/site/program-version?app_code=3578").ConfigureAwait(false);
                 using (var stream = new MemoryStream(data))
                 {
                     var answer = (VersionResponse)new DataContractJsonSerializer(typeof(VersionResponse)).ReadObject(stream);

@@ -26,7 +26,7 @@ namespace NORSAVAN.Updater
             var pending = target + "." + Guid.NewGuid().ToString("N") + ".msi";
             try
             {
-                using (var response = await client.GetAsync("https://garvolio.example/programm/GarvoLio_Deviation.msi",
+                using (var response = await client.GetAsync((Environment.GetEnvironmentVariable("NORSAVAN_UPDATE_SITE") ?? "https://garvolio.example") + "/programm/GarvoLio_Deviation.msi",
                     HttpCompletionOption.ResponseHeadersRead, cancel).ConfigureAwait(false))
                 {
                     // A missing installer gets its own message, separate from other HTTP failures.
