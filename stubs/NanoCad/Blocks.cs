@@ -26,7 +26,7 @@ namespace Teigha.DatabaseServices
         public IEnumerator GetEnumerator() => _owner.AttributeIds.ToList().GetEnumerator();
     }
 
-    public class BlockReference : Entity
+    public partial class BlockReference : Entity
     {
         internal List<ObjectId> AttributeIds = new List<ObjectId>();
         private ObjectId _definition;

@@ -56,7 +56,7 @@ namespace Teigha.DatabaseServices
         public void Reset() => _index = -1;
     }
 
-    public abstract class DBObject : RXObject, IOwnedState
+    public abstract partial class DBObject : RXObject, IOwnedState
     {
         private Database _database;
         private ObjectId _id;

@@ -36,7 +36,7 @@ namespace Teigha.DatabaseServices
         }
     }
 
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         private ObjectId _layerId;
         private int _colorIndex = 256;

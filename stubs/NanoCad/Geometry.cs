@@ -72,7 +72,7 @@ namespace Teigha.Geometry
         public Vector3d Zaxis { get; }
     }
 
-    public sealed class Plane
+    public sealed class Plane : Teigha.Runtime.DisposableWrapper
     {
         public Plane(Point3d origin, Vector3d normal) { Origin = origin; Normal = normal; }
         public Point3d Origin { get; }

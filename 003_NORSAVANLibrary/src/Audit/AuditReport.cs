@@ -1,4 +1,3 @@
-using NORSAVAN.Common.Data.Translators;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,13 +39,13 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
     {
         var (step, from, to, vertical) = options;
         var upper = to;
-        if (!FrameworkCompat.IsFinite(step) || step <= 0)
+        if (!double.IsFinite(step) || step <= 0)
         {
             throw new ArgumentException("InvalidStep");
         }
 
-        if ((from is null) != (to is null) || from is not null && (!FrameworkCompat.IsFinite(from.Value) ||
-            !FrameworkCompat.IsFinite(to!.Value) || from.Value >= to.Value))
+        if ((from is null) != (to is null) || from is not null && (!double.IsFinite(from.Value) ||
+            !double.IsFinite(to!.Value) || from.Value >= to.Value))
         {
             throw new ArgumentException("InvalidBounds");
         }
@@ -67,7 +66,7 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
             throw new ArgumentException("NoValues");
         }
 
-        if (allNumbers.Any(value => !FrameworkCompat.IsFinite(value)))
+        if (allNumbers.Any(value => !double.IsFinite(value)))
         {
             throw new ArgumentException("InvalidValue");
         }
@@ -84,7 +83,7 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
         }
 
         var intervals = Math.Ceiling(SnapInteger((upper2 - lower) / step));
-        if (!FrameworkCompat.IsFinite(intervals) || intervals > MaxIntervals || intervals < 1)
+        if (!double.IsFinite(intervals) || intervals > MaxIntervals || intervals < 1)
         {
             throw new ArgumentException("InvalidIntervalCount");
         }

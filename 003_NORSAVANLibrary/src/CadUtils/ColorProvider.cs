@@ -1,5 +1,5 @@
 using System;
-using Autodesk.AutoCAD.Windows;
+using HostMgd.Windows;
 using NORSAVAN.Common.Media;
 
 namespace NORSAVAN.Library.CadUtils
@@ -10,7 +10,7 @@ namespace NORSAVAN.Library.CadUtils
         /// Converts an ACI index to a preview colour. Index 7 is forced to black, and indexes
         /// outside 1..255, such as ByBlock 0 or ByLayer 256, use the fallback or black.
         /// </summary>
-        public static RGBColor GetIndexedPreview(int index, RGBColor fallback)
+        public static RGBColor GetIndexedPreview(int index, RGBColor fallback = null)
         {
             if (index == 7)
                 return new RGBColor(0, 0, 0);
@@ -18,7 +18,7 @@ namespace NORSAVAN.Library.CadUtils
                 return fallback ?? new RGBColor(0, 0, 0);
             // The host Color object is disposable, so it is released once its RGB value has been
             // read.
-            using (var color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)index))
+            using (var color = Teigha.Colors.Color.FromColorIndex(Teigha.Colors.ColorMethod.ByAci, (short)index))
             {
                 var drawingColor = color.ColorValue;
                 return new RGBColor(drawingColor.R, drawingColor.G, drawingColor.B);
@@ -31,13 +31,13 @@ namespace NORSAVAN.Library.CadUtils
             // Index 256 maps to ByLayer and 0 to ByBlock, so the dialog opens on the matching
             // logical colour rather than a plain ACI entry.
             var method = currentIndex == 256
-                ? Autodesk.AutoCAD.Colors.ColorMethod.ByLayer
+                ? Teigha.Colors.ColorMethod.ByLayer
                 : (currentIndex == 0
-                    ? Autodesk.AutoCAD.Colors.ColorMethod.ByBlock
-                    : Autodesk.AutoCAD.Colors.ColorMethod.ByAci);
+                    ? Teigha.Colors.ColorMethod.ByBlock
+                    : Teigha.Colors.ColorMethod.ByAci);
 
             var colorWindow = new ColorDialog();
-            colorWindow.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(method,
+            colorWindow.Color = Teigha.Colors.Color.FromColorIndex(method,
                                                                              (short)currentIndex);
 
             if (colorWindow.ShowDialog() == System.Windows.Forms.DialogResult.OK)

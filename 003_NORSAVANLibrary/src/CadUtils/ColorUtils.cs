@@ -1,6 +1,5 @@
 using NORSAVAN.Common;
 using NORSAVAN.Common.Media;
-using NORSAVAN.Common.Utils;
 using System;
 using System.Windows;
 using System.Windows.Interop;
@@ -21,7 +20,7 @@ namespace NORSAVAN.Library.CadUtils
         /// <summary>Scope within which the screen color is cached.</summary>
         public static IDisposable BeginRender() { return new RenderScope(); }
 
-        public static System.Windows.Media.Brush GetInvertedBrushColor(System.Windows.Media.SolidColorBrush brush)
+        public static System.Windows.Media.Brush GetInvertedBrushColor(this System.Windows.Media.SolidColorBrush brush)
         {
             if(brush.Color == Brushes.Black.Color ||
                 brush.Color == Brushes.White.Color ||

@@ -1,6 +1,6 @@
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
+using HostMgd.ApplicationServices;
+using HostMgd.EditorInput;
+using Teigha.DatabaseServices;
 
 namespace NORSAVAN.Library.CadUtils
 {
@@ -10,12 +10,12 @@ namespace NORSAVAN.Library.CadUtils
     /// </summary>
     public static class DataProvider
     {
-        public static Document Document => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-        public static Database Db => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
-        public static Editor Editor => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
+        public static Document Document => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+        public static Database Db => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
+        public static Editor Editor => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
         /// <summary>
         /// Each read starts a new transaction; the caller owns it and must commit or dispose it.
         /// </summary>
-        public static Transaction Transaction => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction();
+        public static Transaction Transaction => HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction();
     }
 }

@@ -1,12 +1,10 @@
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.GraphicsSystem;
+using HostMgd.ApplicationServices;
+using Teigha.GraphicsSystem;
 using NORSAVAN.Common.Media;
-using NORSAVAN.Common.Utils;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Effects;
-using GraphicsSystem = Autodesk.AutoCAD.GraphicsSystem;
+using GraphicsSystem = Teigha.GraphicsSystem;
 
 namespace NORSAVAN.Library.CadUtils
 {
@@ -36,7 +34,7 @@ namespace NORSAVAN.Library.CadUtils
         public bool CheckEnableGrid()
         {
             // GRIDMODE 0 means the grid is off; any other value is treated as on.
-            if(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("GRIDMODE").ToString() == "0")
+            if(HostMgd.ApplicationServices.Application.GetSystemVariable("GRIDMODE").ToString() == "0")
                 return false;
             return true;
         }

@@ -2,11 +2,10 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using DocumentApplication = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.AutoCAD.GraphicsSystem;
+using HostMgd.ApplicationServices;
+using HostMgd.EditorInput;
+using Teigha.Geometry;
+using NORSAVAN.Library.Nano25.Adapters;
 using NORSAVAN.Common.Media;
 
 namespace NORSAVAN.Library.CadUtils;
@@ -31,7 +30,7 @@ public static class DistanceProvider
         try
         {
             // Hides the WPF owner window while the user picks in the drawing.
-            using (editor.StartUserInteraction(handle))
+            using (NanoWpfInput.Start(editor, owner))
             {
                 PromptPointResult first = editor.GetPoint(
                     new PromptPointOptions("\nПервая точка отступа: "));
@@ -57,7 +56,7 @@ public static class DistanceProvider
                 return !double.IsNaN(value) && !double.IsInfinity(value) ? value : null;
             }
         }
-        catch (Autodesk.AutoCAD.Runtime.Exception exception)
+        catch (Teigha.Runtime.Exception exception)
         {
             editor.WriteMessage("\nНе удалось выбрать расстояние: {0}",
                 exception.Message);

@@ -1,5 +1,5 @@
 using NORSAVAN.Library.CadUtils;
-using Autodesk.AutoCAD.DatabaseServices;
+using Teigha.DatabaseServices;
 using System;
 using System.Collections.Generic;
 

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
+using HostMgd.ApplicationServices;
+using Teigha.DatabaseServices;
+using Teigha.Geometry;
+using Teigha.Runtime;
 using NORSAVAN.Library.CadUtils;
 using NORSAVAN.Library.CadUtils.Placement;
 
@@ -118,7 +118,7 @@ public class LabelPlacementFunctions
             return Serialize(LabelPlacementService.CreateLevel(
                 document.Database, options, specs, apply), includeCreated: true);
         }
-        catch (Autodesk.AutoCAD.Runtime.Exception ex)
+        catch (Teigha.Runtime.Exception ex)
         {
             // AutoCAD errors are reported as "CAD:" plus the status. An ArithmeticException,
             // including overflow from Convert, becomes InvalidNumericRange.
@@ -181,7 +181,7 @@ public class LabelPlacementFunctions
             return Serialize(LabelPlacementService.CreateLevel(
                 document.Database, options, specs, apply), includeCreated: true);
         }
-        catch (Autodesk.AutoCAD.Runtime.Exception ex)
+        catch (Teigha.Runtime.Exception ex)
         {
             return Error($"CAD:{ex.ErrorStatus}");
         }
@@ -195,7 +195,7 @@ public class LabelPlacementFunctions
     {
         // Integers are widened to double. Any other type is reported as InvalidNumericArgument
         // instead of a cast failure.
-        if (value.TypeCode != (int)LispDataType.Real &&
+        if (value.TypeCode != (int)LispDataType.Double &&
             value.TypeCode != (int)LispDataType.Int16 &&
             value.TypeCode != (int)LispDataType.Int32)
             throw new ArgumentException("InvalidNumericArgument");
@@ -216,13 +216,13 @@ public class LabelPlacementFunctions
             var requests = new List<LabelPlacementRequest>();
             for (var i = 0; i < args.Length; i += 3)
             {
-                if (args[i].TypeCode != (int)LispDataType.EntityName ||
+                if (args[i].TypeCode != (int)LispDataType.ObjectId ||
                     args[i].Value is not ObjectId labelId ||
                     args[i + 1].TypeCode != (int)LispDataType.Point3d ||
                     args[i + 1].Value is not Point3d leaderEnd ||
                     (args[i + 2].TypeCode != (int)LispDataType.Int16 &&
                      args[i + 2].TypeCode != (int)LispDataType.Int32 &&
-                     args[i + 2].TypeCode != (int)LispDataType.Real))
+                     args[i + 2].TypeCode != (int)LispDataType.Double))
                     return Error("InvalidPlacementRequest");
                 requests.Add(new LabelPlacementRequest(
                     labelId, leaderEnd, Convert.ToDouble(args[i + 2].Value)));
@@ -230,7 +230,7 @@ public class LabelPlacementFunctions
             return Serialize(LabelPlacementService.Place(
                 document.Database, requests, apply), includeCreated: false);
         }
-        catch (Autodesk.AutoCAD.Runtime.Exception ex)
+        catch (Teigha.Runtime.Exception ex)
         {
             return Error($"CAD:{ex.ErrorStatus}");
         }
@@ -260,7 +260,7 @@ public class LabelPlacementFunctions
             values.Add(new TypedValue((int)LispDataType.ListBegin));
             foreach (var created in batch.Results)
                 if (created.Applied && !created.LabelId.IsNull)
-                    values.Add(new TypedValue((int)LispDataType.EntityName, created.LabelId));
+                    values.Add(new TypedValue((int)LispDataType.ObjectId, created.LabelId));
             values.Add(new TypedValue((int)LispDataType.ListEnd));
             values.Add(new TypedValue((int)LispDataType.ListEnd));
         }
@@ -272,10 +272,10 @@ public class LabelPlacementFunctions
             values.Add(new TypedValue((int)LispDataType.ListBegin));
             // Entity is omitted when the result has no label id, for example an unapplied preview.
             if (!result.LabelId.IsNull)
-                Field(values, "Entity", LispDataType.EntityName, result.LabelId);
+                Field(values, "Entity", LispDataType.ObjectId, result.LabelId);
             Field(values, "Center", LispDataType.Point3d, result.Center);
             Field(values, "OriginalCenter", LispDataType.Point3d, result.OriginalCenter);
-            Field(values, "Offset", LispDataType.Real, result.Offset);
+            Field(values, "Offset", LispDataType.Double, result.Offset);
             Field(
                 values,
                 "Preserved",
@@ -285,7 +285,7 @@ public class LabelPlacementFunctions
             Field(values, "Status",
                 LispDataType.Text,
                 result.Conflicts == 0 ? "Free" : "Conflict");
-            Field(values, "OverlapScore", LispDataType.Real, result.OverlapScore);
+            Field(values, "OverlapScore", LispDataType.Double, result.OverlapScore);
             Field(values, "Conflicts", LispDataType.Int32, result.Conflicts);
             Field(values, "Candidates", LispDataType.Int32, result.Candidates);
             Field(

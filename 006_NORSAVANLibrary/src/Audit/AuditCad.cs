@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using HostMgd.ApplicationServices;
 using HostMgd.EditorInput;
-using HostMgd.Runtime;
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
 

@@ -358,7 +358,7 @@ namespace NORSAVAN.Library.CadUtils
                                     copy.VerticesCount(line) == 1 ? XY(rootVertex) : (P2?)null);
                             // A zero-length dogleg adds no landing segment.
                             if (length > 0)
-                                yield return new Shape2(new[] { XY(landing), XY(connection) });
+                                yield return new Shape2(new[] { XY(landing), XY(connection) }, false);
                         }
                     }
                 }
@@ -903,7 +903,7 @@ namespace NORSAVAN.Library.CadUtils
                     if (to <= 0)
                         return;
                 }
-                index.Add(new Shape2(new[] { start2 + d * from, start2 + d * to }));
+                index.Add(new Shape2(new[] { start2 + d * from, start2 + d * to }, false));
             }
 
             private void Sample(Teigha.DatabaseServices.Curve curve, double a, double b,
@@ -941,7 +941,7 @@ namespace NORSAVAN.Library.CadUtils
                     return;
                 if (width <= 0)
                 {
-                    index.Add(new Shape2(new[] { start, end }));
+                    index.Add(new Shape2(new[] { start, end }, false));
                     return;
                 }
                 // Perpendicular of half the width: a horizontal segment of width 2 becomes a
