@@ -151,7 +151,7 @@ public class CommandManager
             Library.Nano25.NanoDialogDiagnostics.Stage(buffer == null ? "NoProfile" : "ReturnedParameters");
             return buffer;
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             Library.Nano25.NanoDialogDiagnostics.Error(ex);
             throw;

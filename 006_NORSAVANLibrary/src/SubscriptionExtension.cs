@@ -41,7 +41,7 @@ public sealed class SubscriptionExtension : IExtensionApplication
             // here needs it.
             return await Autofac.AutofacConfig.Resolve<Licensing.SubscriptionAccess>().WarmUpAsync().ConfigureAwait(false);
         }
-        catch (Exception exception)
+        catch (System.Exception exception)
         {
             Trace.TraceWarning("{0}: {1}", "Subscription startup", exception.GetType().Name);
             // Any failure becomes a "server-error" result, so the idle handler never sees a
@@ -61,7 +61,7 @@ public sealed class SubscriptionExtension : IExtensionApplication
         {
             // The task is already complete, so this does not block the UI thread.
             var result = startupCheck.GetAwaiter().GetResult();
-            if (SubscriptionReminders.InPeriod(result, DateTime.Today, allowWarning: true))
+            if (SubscriptionReminders.InPeriod(result, DateTime.Today, true))
             {
                 var window = Application.MainWindow;
                 // Returning without StopListening keeps the handler attached, so the reminder is
@@ -83,7 +83,7 @@ public sealed class SubscriptionExtension : IExtensionApplication
                 StopListening();
             }
         }
-        catch (Exception exception)
+        catch (System.Exception exception)
         {
             StopListening();
             Trace.TraceWarning("{0}: {1}", "Subscription startup reminder", exception.GetType().Name);

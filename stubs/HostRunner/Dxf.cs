@@ -3,7 +3,9 @@
 // height, 1 text, 50 rotation (radians), 41-43 scales, 2 block name, 7 style, 72/73 and 71
 // justification, 70 flags. INSERT gets its attributes from the block's definitions, with values
 // given as ("TAG" . "value") pairs. MULTILEADER (simplified): 304 text, 12 text location, 10 the
-// leader line's vertices (first is the arrowhead), 40 text height. XData: (-3 ("APP" (1000 . x) ...)).
+// leader line's vertices (first is the arrowhead), 40 text height. DIMENSION (aligned): 13 and 14 the
+// measured points, 11 the text position, 3 the style. DIMSTYLE: 2 name, 40 scale, 41 arrow size,
+// 140 text height, 144 factor, 147 gap, 271 precision. XData: (-3 ("APP" (1000 . x) ...)).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +19,7 @@ namespace NanoCad.HostRunner
         public static object Make(Database database, List<object> data)
         {
             var kind = (string)Value(data, 0);
+            if (kind == "DIMSTYLE") return MakeDimensionStyle(database, data);
             using (var transaction = database.TransactionManager.StartTransaction())
             {
                 var space = (BlockTableRecord)transaction.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
@@ -30,12 +33,34 @@ namespace NanoCad.HostRunner
             }
         }
 
-        public static object DefineBlock(Database database, string name, Point3d origin, List<object> entities)
+        /// <summary>
+        /// A dimension style: 2 name, 40 overall scale, 41 arrow size, 140 text height, 144 linear
+        /// factor, 147 gap, 271 precision.
+        /// </summary>
+        private static object MakeDimensionStyle(Database database, List<object> data)
+        {
+            using (var transaction = database.TransactionManager.StartTransaction())
+            {
+                var table = (DimStyleTable)transaction.GetObject(database.DimStyleTableId, OpenMode.ForWrite);
+                var style = new DimStyleTableRecord
+                {
+                    Name = (string)Value(data, 2), Dimtxsty = database.Textstyle,
+                    Dimscale = Convert.ToDouble(Value(data, 40) ?? 1.0), Dimasz = Convert.ToDouble(Value(data, 41) ?? 2.5),
+                    Dimtxt = Convert.ToDouble(Value(data, 140) ?? 2.5), Dimlfac = Convert.ToDouble(Value(data, 144) ?? 1.0),
+                    Dimgap = Convert.ToDouble(Value(data, 147) ?? 0.625), Dimdec = Convert.ToInt32(Value(data, 271) ?? 2)
+                };
+                var id = table.Add(style);
+                transaction.Commit();
+                return id;
+            }
+        }
+
+        public static object DefineBlock(Database database, string name, Point3d origin, List<object> entities, bool annotative)
         {
             using (var transaction = database.TransactionManager.StartTransaction())
             {
                 var table = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForWrite);
-                var block = new BlockTableRecord { Name = name, Origin = origin };
+                var block = new BlockTableRecord { Name = name, Origin = origin, Annotative = annotative ? AnnotativeStates.True : AnnotativeStates.False };
                 var id = table.Add(block);
                 transaction.AddNewlyCreatedDBObject(block, true);
                 foreach (List<object> data in entities)
@@ -115,6 +140,11 @@ namespace NanoCad.HostRunner
                     leader.SetDogleg(cluster, vertices.Count > 0 && Point(data, 12).X < vertices.Last().X ? -Vector3d.XAxis : Vector3d.XAxis);
                     leader.SetDoglegLength(cluster, 0);
                     entity = leader;
+                    break;
+                case "DIMENSION":
+                    var styles = (DimStyleTable)database.DimStyleTableId.GetObject(OpenMode.ForRead);
+                    entity = new AlignedDimension { XLine1Point = Point(data, 13), XLine2Point = Point(data, 14), TextPosition = Point(data, 11) };
+                    ((Dimension)entity).DimensionStyle = Value(data, 3) is string style ? styles[style] : database.Dimstyle;
                     break;
                 default: throw new LispError("entmakex: unsupported entity " + kind);
             }

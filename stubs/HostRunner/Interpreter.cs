@@ -1,6 +1,6 @@
 // Stand-in for the nanoCAD host (not the real program): evaluates script forms. Special forms:
 // quote, setq, progn, if, defun; built-ins: list, car, cdr, cadr, caddr, nth, cons, assoc, length,
-// =, not, princ, command, entmakex, entget, entlast, getvar, setvar and the runner's own
+// strcat, =, not, princ, command, entmakex, entget, entlast, getvar, setvar and the runner's own
 // host:answer (queue a prompt answer) and host:block (define a block). Any other name calls a
 // registered [LispFunction] or [CommandMethod], or a defun.
 using System;
@@ -44,7 +44,7 @@ namespace NanoCad.HostRunner
                     object last = null;
                     for (int i = 0; i + 1 < rest.Count; i += 2) _variables[(Symbol)rest[i]] = last = Eval(rest[i + 1]);
                     return last;
-                case "PROGN": return rest.Select(Eval).LastOrDefault();
+                case "PROGN": return Sequence(rest);
                 case "IF": return Eval(rest[0]) != null ? Eval(rest[1]) : rest.Count > 2 ? Eval(rest[2]) : null;
                 case "DEFUN":
                     var parameters = (rest[1] as List<object>)?.TakeWhile(p => !(p is Symbol s && s.Name == "/")).ToList() ?? new List<object>();
@@ -55,6 +55,16 @@ namespace NanoCad.HostRunner
             }
             var args = rest.Select(Eval).ToList();
             return Call(head, args);
+        }
+
+        /// <summary>
+        /// Evaluates every form in order and gives the last value.
+        /// </summary>
+        private object Sequence(List<object> forms)
+        {
+            object last = null;
+            foreach (var form in forms) last = Eval(form);
+            return last;
         }
 
         private static ResultBuffer ToBuffer(object value)
@@ -69,7 +79,7 @@ namespace NanoCad.HostRunner
             if (_functions.TryGetValue(head, out var f))
             {
                 for (int i = 0; i < f.Parameters.Count; i++) _variables[(Symbol)f.Parameters[i]] = i < args.Count ? args[i] : null;
-                return f.Body.Select(Eval).LastOrDefault();
+                return Sequence(f.Body);
             }
             switch (head.Name)
             {
@@ -82,6 +92,7 @@ namespace NanoCad.HostRunner
                 case "CONS": return args[1] == null || args[1] is List<object> ? (object)new[] { args[0] }.Concat(Items(args[1])).ToList() : new Pair(args[0], args[1]);
                 case "ASSOC": return Items(args[1]).FirstOrDefault(item => Equal(Key(item), args[0]));
                 case "LENGTH": return Items(args[0]).Count;
+                case "STRCAT": return string.Concat(args.Cast<string>());
                 case "=": return Equal(args[0], args[1]) ? Symbol.T : null;
                 case "NOT": case "NULL": return args[0] == null ? Symbol.T : null;
                 case "PRINC": Console.WriteLine(args[0] is string s ? s : Printer.Print(args[0])); return args[0];
@@ -92,7 +103,7 @@ namespace NanoCad.HostRunner
                 case "GETVAR": return Application.GetSystemVariable((string)args[0]);
                 case "SETVAR": Application.SetSystemVariable((string)args[0], args[1]); return args[1];
                 case "HOST:ANSWER": _host.Document.Editor.Answers.Enqueue(Answer(args[0])); return Symbol.T;
-                case "HOST:BLOCK": return Dxf.DefineBlock(_host.Document.Database, (string)args[0], Buffers.ToPoint((List<object>)args[1]), Items(args[2]));
+                case "HOST:BLOCK": return Dxf.DefineBlock(_host.Document.Database, (string)args[0], Buffers.ToPoint((List<object>)args[1]), Items(args[2]), args.Count > 3 && args[3] != null);
             }
             return _host.CallFunction(head.Name, args);
         }

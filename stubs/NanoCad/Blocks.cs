@@ -84,7 +84,12 @@ namespace Teigha.DatabaseServices
         {
             BlockTransform = m * BlockTransform;
             foreach (var id in AttributeIds)
-                if (id.Target is AttributeReference attribute) attribute.SetAttributeFromBlock(m);
+                if (id.Target is AttributeReference attribute)
+                {
+                    // The attributes move with the insert, and roll back with it.
+                    Database?.TransactionManager.BeginWrite(attribute);
+                    attribute.SetAttributeFromBlock(m);
+                }
         }
 
         internal override IEnumerable<Point3d> ExtentPoints()

@@ -75,7 +75,25 @@ namespace Teigha.DatabaseServices
         public bool IsErased => _erased;
         public bool IsWriteEnabled => WriteEnabled || _database == null;
         public ObjectId ExtensionDictionary { get; internal set; }
-        public virtual AnnotativeStates Annotative { get; set; } = AnnotativeStates.NotApplicable;
+        private AnnotativeStates _annotative;
+
+        protected DBObject()
+        {
+            // Texts, leaders, blocks, dimensions, hatches and their styles can be annotative.
+            _annotative = this is DBText || this is MText || this is MLeader || this is BlockReference || this is Dimension ||
+                this is Hatch || this is BlockTableRecord || this is DimStyleTableRecord || this is TextStyleTableRecord ||
+                this is MLeaderStyle ? AnnotativeStates.False : AnnotativeStates.NotApplicable;
+        }
+
+        public AnnotativeStates Annotative
+        {
+            get => _annotative;
+            set
+            {
+                if (_annotative == AnnotativeStates.NotApplicable) throw new Teigha.Runtime.Exception(ErrorStatus.NotApplicable);
+                _annotative = value;
+            }
+        }
 
         internal void Attach(Database database, ObjectId id, ObjectId owner) { _database = database; _id = id; _owner = owner; WriteEnabled = true; }
 

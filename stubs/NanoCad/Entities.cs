@@ -380,11 +380,7 @@ namespace Teigha.DatabaseServices
             SetAttributeFromBlock(transform);
         }
 
-        public void SetAttributeFromBlock(Matrix3d transform)
-        {
-            Transform(transform);
-            _mtext?.Transform(transform);
-        }
+        public void SetAttributeFromBlock(Matrix3d transform) => Transform(transform);
 
         /// <summary>
         /// Brings the multiline text in line with the attribute's own geometry.

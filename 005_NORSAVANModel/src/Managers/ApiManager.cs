@@ -196,7 +196,7 @@ namespace NORSAVAN.Model.Managers
 
         private RestRequest Request(string method)
         {
-            var request = new RestRequest("https://garvolio.com/manager/api/" + method, Method.Post);
+            var request = new RestRequest((Environment.GetEnvironmentVariable("NORSAVAN_LICENSE_SERVER") ?? "https://garvolio.com") + "/manager/api/" + method, Method.Post);
             request.AddHeaders(_headers);
             return request;
         }

@@ -164,7 +164,7 @@ namespace NORSAVAN.Model.Managers
         {
             try
             {
-                var request = WebRequest.Create("https://garvolio.com/site/program-version?app_code=" + Uri.EscapeDataString(plugin.Code));
+                var request = WebRequest.Create((Environment.GetEnvironmentVariable("NORSAVAN_LICENSE_SERVER") ?? "https://garvolio.com") + "/site/program-version?app_code=" + Uri.EscapeDataString(plugin.Code));
                 request.Method = "GET";
                 request.Timeout = 10_000;
                 if (request is HttpWebRequest web)

@@ -141,7 +141,7 @@ namespace NORSAVAN.Library.CadUtils
             if(!SupportedName(name)) throw new ArgumentException("UnsupportedBlockReference");
             // The "_LEFT_" marker counts only at the fixed offset that follows the name prefix.
             // Any other name, including one with "_LEFT_" elsewhere, is treated as right (+1).
-            int prefix = name.StartsWith("NORSAVAN_V_", StringComparison.OrdinalIgnoreCase) ? 7 : 5;
+            int prefix = name.StartsWith("NORSAVAN_V_", StringComparison.OrdinalIgnoreCase) ? 10 : 8;
             return name.IndexOf("_LEFT_", StringComparison.OrdinalIgnoreCase) == prefix ? -1 : 1;
         }
 

@@ -158,7 +158,7 @@ public class BlockAnnotationFunctions
         try
         {
             List<BlockVariantOperation> layout = ReadVariantLayout(values, 2);
-            BlockVariantService.EnsureDefinition(document.Database, definitionName, sourceName, layout);
+            BlockVariantService.EnsureDefinition(document.Database, sourceName, definitionName, layout);
             return "OK";
         }
         catch (Exception exception)

@@ -98,7 +98,7 @@ namespace NORSAVAN.Library.LispFunctions
                     shown =>
                     {
                         try { after = ShowSubscription(code, false, shown, result.ExpirationDate, account); }
-                        catch (Exception exception)
+                        catch (System.Exception exception)
                         {
                             Trace.TraceWarning("Subscription reminder window: {0}", exception.GetType().Name);
                             // If the reminder window fails, access is checked again so the caller

@@ -53,8 +53,8 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 			});
 
 			AddValidationFor(() => DesignObjectType)
-				.When(() => DesignMarkType == DesignMarkEnum.DesignObject
-					&& DesignObjectType == DesignObjectTypeEnum.Surface
+				.When(() => DesignMarkType == DesignMarkEnum.FromObject
+					&& DesignObjectType == DesignObjectTypeEnum.Area
 					&& !SupportsCivilSurfaces,
 					() => "Поверхности доступны только в Civil 3D. Выберите другой объект.");
 			// The tolerance range must straddle zero: From is at most 0 and To is at least 0.
@@ -67,8 +67,8 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 				.When(() => !ElevationToleranceTo.TryToDouble(out _), () => "Невозможно привести к числу")
 				.When(() => ElevationToleranceTo.TryToDouble(out var to) && to < 0, () => "Значение должно быть больше или равно 0");
 			AddValidationFor(() => DesignMark)
-				.When(() => DesignMarkType == DesignMarkEnum.Constant && DesignMark.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
-				.When(() => DesignMarkType == DesignMarkEnum.Constant && !DesignMark.TryToDouble(out _), () => "Невозможно привести к числу");
+				.When(() => DesignMarkType == DesignMarkEnum.FixedValue && DesignMark.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
+				.When(() => DesignMarkType == DesignMarkEnum.FixedValue && !DesignMark.TryToDouble(out _), () => "Невозможно привести к числу");
 			// The factor rules apply only while the matching mark is shown. A hidden mark's factor
 			// text may therefore be empty or non-numeric, which is why GetModel does not parse it
 			// directly.
@@ -87,9 +87,9 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 			// The text size is checked only for the Altitude object type, the same condition that
 			// decides whether GetModel takes it from the screen.
 			AddValidationFor(() => TextSize)
-				.When(() => ActualObjectType == ActualObjectTypeEnum.Altitude && TextSize.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
-				.When(() => ActualObjectType == ActualObjectTypeEnum.Altitude && !TextSize.TryToDouble(out _), () => "Невозможно привести к числу")
-				.When(() => ActualObjectType == ActualObjectTypeEnum.Altitude && TextSize.TryToDouble(out var size) && size <= 0, () => "Значение должно быть больше 0");
+				.When(() => ActualObjectType == ActualObjectTypeEnum.PointObjects && TextSize.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
+				.When(() => ActualObjectType == ActualObjectTypeEnum.PointObjects && !TextSize.TryToDouble(out _), () => "Невозможно привести к числу")
+				.When(() => ActualObjectType == ActualObjectTypeEnum.PointObjects && TextSize.TryToDouble(out var size) && size <= 0, () => "Значение должно быть больше 0");
 		}
 
 		public int[] Precisions { get; } = new[] { 0, 1, 2, 3, 4 };
@@ -427,7 +427,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 		/// <summary>
 		/// Smart placement is unavailable only for a Simple label with text offset turned off.
 		/// </summary>
-		public bool IntelligentPlacementAvailable => LabelType != LabelTypeEnum.Simple || TextOffsetEnabled;
+		public bool IntelligentPlacementAvailable => LabelType != LabelTypeEnum.Text || TextOffsetEnabled;
 
 		/// <summary>
 		/// Turning off availability hides the option but keeps IntelligentPlacement itself, so the
@@ -472,7 +472,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 		/// Altitude.
 		/// </summary>
 		private bool CanEditPlacementSamples => IntelligentPlacementActive
-			&& ActualObjectType == ActualObjectTypeEnum.Altitude;
+			&& ActualObjectType == ActualObjectTypeEnum.PointObjects;
 
 		/// <summary>
 		/// The flag keeps the command disabled while the pick is running, so the pick cannot be
@@ -584,7 +584,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 		/// Layer errors block saving only when the layer is actually used, that is, for the
 		/// Altitude type.
 		/// </summary>
-		public override bool HasErrors => base.HasErrors || (ActualObjectType == ActualObjectTypeEnum.Altitude && Layer.HasErrors);
+		public override bool HasErrors => base.HasErrors || (ActualObjectType == ActualObjectTypeEnum.PointObjects && Layer.HasErrors);
 
 		public override bool IsDirty
 		{
@@ -601,9 +601,9 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 					|| ElevationToleranceTo != _profile.ElevationToleranceTo.ToGBString()
 					|| OutOfElevationColor != _profile.OutOfElevationColor
 					|| DesignMarkType != _profile.DesignMarkType
-					|| DesignMarkType == DesignMarkEnum.Constant && DesignMark != _profile.DesignMark.ToGBString()
-					|| DesignMarkType == DesignMarkEnum.DesignObject && DesignObjectType != _profile.DesignObjectType
-					|| DesignMarkType == DesignMarkEnum.PlaneProjection && PlaneType != _profile.PlaneType
+					|| DesignMarkType == DesignMarkEnum.FixedValue && DesignMark != _profile.DesignMark.ToGBString()
+					|| DesignMarkType == DesignMarkEnum.FromObject && DesignObjectType != _profile.DesignObjectType
+					|| DesignMarkType == DesignMarkEnum.FromPlane && PlaneType != _profile.PlaneType
 					|| ActualObjectType != _profile.ActualObjectType
 					|| ShowDesignMark != _profile.ShowDesignMark.ToBool()
 					|| ShowActualMark != _profile.ShowActualMark.ToBool()
@@ -617,8 +617,8 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 					|| PlacementIgnoredSamples != NormalizePlacementSamples(_profile.PlacementIgnoredSamples)
 					|| ZeroType != _profile.ZeroType
 					|| LabelType != _profile.LabelType
-					|| LabelType == LabelTypeEnum.Simple && TextStyle != _profile.TextStyle
-					|| LabelType == LabelTypeEnum.Complex && LeaderStyle != _profile.LeaderStyle
+					|| LabelType == LabelTypeEnum.Text && TextStyle != _profile.TextStyle
+					|| LabelType == LabelTypeEnum.Callout && LeaderStyle != _profile.LeaderStyle
 					|| TextSize != _profile.TextSize.ToGBString()
 					|| Layer.GetModel() != _profile.AltitudeLayer;
 			}
@@ -715,9 +715,9 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 				OutOfElevationColor = OutOfElevationColor,
 				OutOfElevationColorRGB = OutOfElevationColorRGB,
 				DesignMarkType = DesignMarkType,
-				DesignMark = DesignMarkType == DesignMarkEnum.Constant ? DesignMark.ToDouble() : RetainNumber(DesignMark, _profile.DesignMark, 0, value => true),
-				DesignObjectType = DesignMarkType == DesignMarkEnum.DesignObject ? DesignObjectType : _profile.DesignObjectType,
-				PlaneType = DesignMarkType == DesignMarkEnum.PlaneProjection ? PlaneType : _profile.PlaneType,
+				DesignMark = DesignMarkType == DesignMarkEnum.FixedValue ? DesignMark.ToDouble() : RetainNumber(DesignMark, _profile.DesignMark, 0, value => true),
+				DesignObjectType = DesignMarkType == DesignMarkEnum.FromObject ? DesignObjectType : _profile.DesignObjectType,
+				PlaneType = DesignMarkType == DesignMarkEnum.FromPlane ? PlaneType : _profile.PlaneType,
 				ActualObjectType = ActualObjectType,
 				ShowDesignMark = Convert.ToInt32(ShowDesignMark),
 				ShowActualMark = Convert.ToInt32(ShowActualMark),
@@ -743,14 +743,14 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 				LabelType = LabelType,
 				TextStyle = TextStyle,
 				LeaderStyle = LeaderStyle,
-				TextSize = ActualObjectType == ActualObjectTypeEnum.Altitude ? TextSize.ToDouble() : RetainNumber(TextSize, _profile.TextSize, 0.2, value => value > 0d),
-				AltitudeLayer = ActualObjectType == ActualObjectTypeEnum.Altitude ? Layer.GetModel() : (_profile.AltitudeLayer ?? LayerManager.GetCurrentLayer()),
+				TextSize = ActualObjectType == ActualObjectTypeEnum.PointObjects ? TextSize.ToDouble() : RetainNumber(TextSize, _profile.TextSize, 0.2, value => value > 0d),
+				AltitudeLayer = ActualObjectType == ActualObjectTypeEnum.PointObjects ? Layer.GetModel() : (_profile.AltitudeLayer ?? LayerManager.GetCurrentLayer()),
 			};
 		}
 
 		public override string GetLayerName()
 		{
-			return ActualObjectType == ActualObjectTypeEnum.Altitude
+			return ActualObjectType == ActualObjectTypeEnum.PointObjects
 				? Layer.GetModel()
 				: (_profile.AltitudeLayer ?? LayerManager.GetCurrentLayer());
 		}
@@ -761,7 +761,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 		public override void Validate()
 		{
 			base.Validate();
-			if (ActualObjectType == ActualObjectTypeEnum.Altitude)
+			if (ActualObjectType == ActualObjectTypeEnum.PointObjects)
 				Layer.Validate();
 		}
 

@@ -156,10 +156,10 @@ namespace NORSAVAN.Library.ViewModels.Common
             // Altitude.
             AddValidationFor(() => DesignMark)
                 .When(
-                    () => HasElevationDeviation && DesignMarkType == DesignMarkEnum.Altitude && DesignMark.IsNullOrWhiteSpace(),
+                    () => HasElevationDeviation && DesignMarkType == DesignMarkEnum.FixedValue && DesignMark.IsNullOrWhiteSpace(),
                     () => "Значение не может быть пустым")
                 .When(
-                    () => HasElevationDeviation && DesignMarkType == DesignMarkEnum.Altitude && !DesignMark.TryToDouble(out double _),
+                    () => HasElevationDeviation && DesignMarkType == DesignMarkEnum.FixedValue && !DesignMark.TryToDouble(out double _),
                     () => "Невозможно привести к числу");
 
             // While UsePlanTextSize is on this reads the plan text size, so the plan value is what
@@ -255,7 +255,7 @@ namespace NORSAVAN.Library.ViewModels.Common
                 _isPickingPlacementSamples = false;
                 // Commands do not requery by themselves after the flag changes, so this call
                 // re-enables the pick and clear buttons.
-                CommandManager.InvalidateRequerySuggested();
+                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
             }
         }
 
@@ -567,7 +567,7 @@ namespace NORSAVAN.Library.ViewModels.Common
         {
             _isPickingArrowOffset = true;
             // Requery right away so that the pick button disables while the drawing has focus.
-            CommandManager.InvalidateRequerySuggested();
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
             try
             {
                 var distance = DistanceProvider.PickPlanDistance(window);
@@ -583,7 +583,7 @@ namespace NORSAVAN.Library.ViewModels.Common
             finally
             {
                 _isPickingArrowOffset = false;
-                CommandManager.InvalidateRequerySuggested();
+                System.Windows.Input.CommandManager.InvalidateRequerySuggested();
             }
         }
 

@@ -158,7 +158,7 @@ public class ProfileListViewModel<TProfile> : ValidationSupportableViewModel whe
         var profileViewModels = _profileManager.ReadAll<TProfile>()
             .OrderBy(x => !SameName(x.Name, DefaultProfileName)) // сначала "По умолчанию", далее — алфавитно
             .ThenBy(x => x.Name)
-            .Select(x => new ProfileViewModel<TProfile>(x.Name, x.Model, SameName(x.Name, DefaultProfileName)))
+            .Select(x => new ProfileViewModel<TProfile>(x.Name, x.Profile, SameName(x.Name, DefaultProfileName)))
             .ToArray();
 
         foreach (var profileViewModel in profileViewModels)

@@ -192,7 +192,7 @@ namespace NORSAVAN.Library.ViewModels.Dimension
             Validate();
             if (Kind == "Color") OnPropertyChanged("Color");
             _changed();
-            CommandManager.InvalidateRequerySuggested();
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         }
 
         private void Pick()

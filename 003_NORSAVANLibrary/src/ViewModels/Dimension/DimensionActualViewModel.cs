@@ -67,7 +67,7 @@ public sealed class DimensionActualViewModel : ViewModelBase
 
         // Every option reports edits through Changed, so the preview and command states refresh
         // together.
-        Option(string key, string label, string kind, string fallback) => new(
+        DimensionActualOption Option(string key, string label, string kind, string fallback) => new(
             key, label, kind, fallback, Changed, preview, pick);
         Tolerances = [Option("DimensionToleranceFrom", "Нижнее отклонение", "Number", "-0.01"), Option("DimensionToleranceTo", "Верхнее отклонение", "Number", "0.01")];
         Affixes = [Option("ActualDimensionPrefix", "Префикс факта", "Text", string.Empty), Option("ActualDimensionPostfix", "Суффикс факта", "Text", string.Empty)];

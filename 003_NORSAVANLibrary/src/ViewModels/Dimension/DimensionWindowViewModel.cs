@@ -17,5 +17,5 @@ public class DimensionWindowViewModel : NorsaVanWindowViewModelBase<DimensionPro
     {
     }
 
-    public override ViewTypeEnum ViewType => ViewTypeEnum.CombinedDimension;
+    public override ViewTypeEnum ViewType => ViewTypeEnum.Dimension;
 }

@@ -87,11 +87,11 @@ public class PointContentViewModel : PointLineContentViewModelBase<PointProfile>
             || ElevationToleranceTo != _profile.ElevationToleranceTo.ToGBString()
             || OutOfElevationColor != _profile.OutOfElevationColor
             || DesignMarkType != _profile.DesignMarkType
-            || DesignMarkType == DesignMarkEnum.Value && DesignMark != _profile.DesignMark.ToGBString()
+            || DesignMarkType == DesignMarkEnum.FixedValue && DesignMark != _profile.DesignMark.ToGBString()
             || ZeroType != _profile.ZeroType
             || LabelType != _profile.LabelType
-            || LabelType == LabelTypeEnum.Mtext && TextStyle != _profile.TextStyle
-            || LabelType == LabelTypeEnum.Mleader && LeaderStyle != _profile.LeaderStyle
+            || LabelType == LabelTypeEnum.Text && TextStyle != _profile.TextStyle
+            || LabelType == LabelTypeEnum.Callout && LeaderStyle != _profile.LeaderStyle
             || IndependentElevationTextSize != _profile.ElevationTextSize.ToGBString()
             || UsePlanTextSize != _profile.UsePlanTextSize.ToBool()
             || UseArrowOffsetForElevation != _profile.UseArrowOffsetForElevation.ToBool()
@@ -211,13 +211,13 @@ public class PointContentViewModel : PointLineContentViewModelBase<PointProfile>
             OutOfElevationColor = OutOfElevationColor,
             OutOfPlanColorRGB = OutOfPlanColorRGB,
             DesignMarkType = DesignMarkType,
-            DesignMark = HasElevationDeviation && DesignMarkType == DesignMarkEnum.Value
+            DesignMark = HasElevationDeviation && DesignMarkType == DesignMarkEnum.FixedValue
                 ? DesignMark.ToDouble()
                 : RetainNumber(DesignMark, _profile.DesignMark, 0, _ => true),
             ZeroType = ZeroType,
             LabelType = LabelType,
-            TextStyle = LabelType == LabelTypeEnum.Mtext ? TextStyle : _profile.TextStyle,
-            LeaderStyle = LabelType == LabelTypeEnum.Mleader ? LeaderStyle : _profile.LeaderStyle,
+            TextStyle = LabelType == LabelTypeEnum.Text ? TextStyle : _profile.TextStyle,
+            LeaderStyle = LabelType == LabelTypeEnum.Callout ? LeaderStyle : _profile.LeaderStyle,
             UsePlanTextSize = Convert.ToInt32(UsePlanTextSize),
             UseArrowOffsetForElevation = Convert.ToInt32(UseArrowOffsetForElevation),
             ElevationTextSize = RetainNumber(IndependentElevationTextSize, _profile.ElevationTextSize, 0.2,

@@ -221,7 +221,7 @@ namespace NORSAVAN.Library.ViewModels.Vertical
             }
         }
 
-        public bool IsTopMarkEnabled => VerticalDeviations == VerticalDeviationsEnum.ThroughDeviations && ShowIndexes;
+        public bool IsTopMarkEnabled => VerticalDeviations == VerticalDeviationsEnum.FromProject && ShowIndexes;
 
         /// <summary>
         /// Returns null when indexes are hidden. In relative mode, it returns a fixed text chosen
@@ -233,15 +233,15 @@ namespace NORSAVAN.Library.ViewModels.Vertical
             get
             {
                 if (!ShowIndexes) return null;
-                if (VerticalDeviations == VerticalDeviationsEnum.RelativeDeviations)
+                if (VerticalDeviations == VerticalDeviationsEnum.Vertically)
                 {
                     switch (VerticalUnit)
                     {
-                        case VerticalUnitEnum.PerMille:
+                        case VerticalUnitEnum.DrawingUnit:
                             return "l/";
-                        case VerticalUnitEnum.Percentages:
+                        case VerticalUnitEnum.Percent:
                             return "%";
-                        case VerticalUnitEnum.Ppm:
+                        case VerticalUnitEnum.PerMille:
                             return "‰";
                     }
                 }
@@ -279,7 +279,7 @@ namespace NORSAVAN.Library.ViewModels.Vertical
             }
         }
 
-        public bool IsMiddleMarkEnabled => VerticalDeviations == VerticalDeviationsEnum.ThroughDeviations && IsMiddleMarkChecked && ShowIndexes;
+        public bool IsMiddleMarkEnabled => VerticalDeviations == VerticalDeviationsEnum.FromProject && IsMiddleMarkChecked && ShowIndexes;
 
         /// <summary>
         /// Same rule as TopIndexValue, and it also returns null when the middle mark is unchecked.
@@ -289,15 +289,15 @@ namespace NORSAVAN.Library.ViewModels.Vertical
             get
             {
                 if (!IsMiddleMarkChecked || !ShowIndexes) return null;
-                if (VerticalDeviations == VerticalDeviationsEnum.RelativeDeviations)
+                if (VerticalDeviations == VerticalDeviationsEnum.Vertically)
                 {
                     switch (VerticalUnit)
                     {
-                        case VerticalUnitEnum.PerMille:
+                        case VerticalUnitEnum.DrawingUnit:
                             return "l/";
-                        case VerticalUnitEnum.Percentages:
+                        case VerticalUnitEnum.Percent:
                             return "%";
-                        case VerticalUnitEnum.Ppm:
+                        case VerticalUnitEnum.PerMille:
                             return "‰";
                     }
                 }
@@ -472,7 +472,7 @@ namespace NORSAVAN.Library.ViewModels.Vertical
                     || OutOfColor != _profile.OutOfColor
                     || OnePointCorners != _profile.OnePointCorners.ToBool()
                     || VerticalDeviations != _profile.VerticalDeviations
-                    || VerticalDeviations == VerticalDeviationsEnum.RelativeDeviations && VerticalUnit != _profile.VerticalUnit
+                    || VerticalDeviations == VerticalDeviationsEnum.Vertically && VerticalUnit != _profile.VerticalUnit
                     || (IsTopMarkEnabled ? _topIndexValue : _profile.TopIndexValue) != _profile.TopIndexValue
                     || TopColor != _profile.TopColor
                     || (IsMiddleMarkEnabled ? _middleIndexValue : _profile.MiddleIndexValue) != _profile.MiddleIndexValue
@@ -571,7 +571,7 @@ namespace NORSAVAN.Library.ViewModels.Vertical
                 OutOfColorRGB = OutOfColorRGB,
                 OnePointCorners = Convert.ToInt32(OnePointCorners),
                 VerticalDeviations = VerticalDeviations,
-                VerticalUnit = VerticalDeviations == VerticalDeviationsEnum.RelativeDeviations ? VerticalUnit : _profile.VerticalUnit,
+                VerticalUnit = VerticalDeviations == VerticalDeviationsEnum.Vertically ? VerticalUnit : _profile.VerticalUnit,
                 TopIndexValue = _topIndexValue,
                 TopColor = TopColor,
                 TopColorRGB = TopColorRGB,

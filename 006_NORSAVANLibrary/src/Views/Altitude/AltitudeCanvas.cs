@@ -11,6 +11,7 @@ using NORSAVAN.Presentation.Extensions;
 
 namespace NORSAVAN.Library.Views.Altitude
 {
+    using Point = System.Windows.Point;
     /// <summary>
     /// Preview control that draws two sample height labels (design, actual, deviation) from its
     /// dependency properties; every property uses AffectsRender, so any change redraws the whole
@@ -64,7 +65,7 @@ namespace NORSAVAN.Library.Views.Altitude
 
         public static readonly DependencyProperty ActualObjectTypeProperty = DependencyProperty.Register(
             nameof(ActualObjectType), typeof(ActualObjectTypeEnum), typeof(AltitudeCanvas),
-            new FrameworkPropertyMetadata(ActualObjectTypeEnum.Point) { AffectsRender = true });
+            new FrameworkPropertyMetadata(ActualObjectTypeEnum.PointObjects) { AffectsRender = true });
 
         public ActualObjectTypeEnum ActualObjectType
         {
@@ -202,7 +203,7 @@ namespace NORSAVAN.Library.Views.Altitude
 
         public static readonly DependencyProperty LabelTypeProperty = DependencyProperty.Register(
             nameof(LabelType), typeof(LabelTypeEnum), typeof(AltitudeCanvas),
-            new FrameworkPropertyMetadata(LabelTypeEnum.Point){ AffectsRender = true });
+            new FrameworkPropertyMetadata(LabelTypeEnum.Text){ AffectsRender = true });
 
         public LabelTypeEnum LabelType
         {
@@ -212,7 +213,7 @@ namespace NORSAVAN.Library.Views.Altitude
 
         public static readonly DependencyProperty ZeroTypeProperty = DependencyProperty.Register(
             nameof(ZeroType), typeof(ZeroTypeEnum), typeof(AltitudeCanvas),
-            new FrameworkPropertyMetadata(ZeroTypeEnum.Any){ AffectsRender = true });
+            new FrameworkPropertyMetadata(default(ZeroTypeEnum)){ AffectsRender = true });
 
         public ZeroTypeEnum ZeroType
         {
@@ -271,7 +272,7 @@ namespace NORSAVAN.Library.Views.Altitude
             var zeroTypeChar  = "";
             // For Equal no prefix is shown; other zero types use the first letter of their
             // description as the sign before the 0.
-            if (ZeroType != ZeroTypeEnum.Equal)
+            if (ZeroType != ZeroTypeEnum.Zero)
             {
                 zeroTypeChar = ZeroType.GetDescription(false).Substring(0, 1);
             }
@@ -292,9 +293,9 @@ namespace NORSAVAN.Library.Views.Altitude
             // The horizontal leader runs right from the anchor for the widest label, where the
             // text sits.
             var textPoint   = new Point(center.X + labelsWidth, center.Y);
-            if (ActualObjectType == ActualObjectTypeEnum.Point)
+            if (ActualObjectType == ActualObjectTypeEnum.PointObjects)
             {
-                if (LabelType == LabelTypeEnum.Arrow)
+                if (LabelType == LabelTypeEnum.Callout)
                 {
                     // Target is drawn at the arrow end and shifted by 5 to centre it.
                     DrawTarget(dc, labelPoint.X - 5, labelPoint.Y - 5); 
@@ -304,7 +305,7 @@ namespace NORSAVAN.Library.Views.Altitude
                     DrawTarget(dc, center.X - 5, center.Y - 5); 
                 }
             }
-            if (LabelType == LabelTypeEnum.Arrow)
+            if (LabelType == LabelTypeEnum.Callout)
             {
                 // The arrow runs from the anchor to labelPoint; 225 is the head angle matching a
                 // down-left end point.
@@ -330,11 +331,11 @@ namespace NORSAVAN.Library.Views.Altitude
 
             var labelsWidth = Math.Max(HasDesignMark ? designText.Width : 0, Math.Max(HasActualMark ? actualText.Width : 0, deviationText.Width));
             // For splitted labels alignment should be moved above
-            var labelPoint  = SplitLabels && ActualObjectType == ActualObjectTypeEnum.Point ? new Point(center.X - 60, center.Y - 60) : new Point(center.X - 60, center.Y + 60);
+            var labelPoint  = SplitLabels && ActualObjectType == ActualObjectTypeEnum.PointObjects ? new Point(center.X - 60, center.Y - 60) : new Point(center.X - 60, center.Y + 60);
             var textPoint   = new Point(center.X + labelsWidth, center.Y);
-            if (ActualObjectType == ActualObjectTypeEnum.Point)
+            if (ActualObjectType == ActualObjectTypeEnum.PointObjects)
             {
-                if (LabelType == LabelTypeEnum.Arrow)
+                if (LabelType == LabelTypeEnum.Callout)
                 {
                     DrawTarget(dc, labelPoint.X - 5, labelPoint.Y - 5);
                 }
@@ -350,22 +351,22 @@ namespace NORSAVAN.Library.Views.Altitude
                     DrawTarget(dc, center.X - 5, center.Y - 5);
                 }
             }
-            if (LabelType == LabelTypeEnum.Arrow)
+            if (LabelType == LabelTypeEnum.Callout)
             {
                 // The head angle 315 matches the up-left end point used with split labels;
                 // otherwise 225 as in the top sample.
-                dc.DrawArrow(_arrowPen, center, labelPoint, labelPoint, SplitLabels && ActualObjectType == ActualObjectTypeEnum.Point ? 315 : 225, true);
+                dc.DrawArrow(_arrowPen, center, labelPoint, labelPoint, SplitLabels && ActualObjectType == ActualObjectTypeEnum.PointObjects ? 315 : 225, true);
                 dc.DrawLine(_arrowPen, center, textPoint);
             }
             var textPointY = center.Y;
             // For splitted labels alignment should be moved above
-            if (LabelType != LabelTypeEnum.Arrow && SplitLabels)
+            if (LabelType != LabelTypeEnum.Callout && SplitLabels)
             {
                 // Without an arrow, split labels raise the text block by 60 so it sits above the
                 // anchor.
                 textPointY = textPointY - 60;
             }
-            if (SplitLabels && ActualObjectType == ActualObjectTypeEnum.Point && LabelType == LabelTypeEnum.Point)
+            if (SplitLabels && ActualObjectType == ActualObjectTypeEnum.PointObjects && LabelType == LabelTypeEnum.Text)
             {
                 // Net shift here is -50 from the anchor; each hidden mark below raises the block
                 // another 18, one line height.
@@ -392,7 +393,7 @@ namespace NORSAVAN.Library.Views.Altitude
         {
             // Applies only to point objects with point labels and text offset turned off; returns
             // false so callers draw arrow layout.
-            if (ActualObjectType != ActualObjectTypeEnum.Point || LabelType != LabelTypeEnum.Point || TextOffsetEnabled)
+            if (ActualObjectType != ActualObjectTypeEnum.PointObjects || LabelType != LabelTypeEnum.Text || TextOffsetEnabled)
             {
                 return false;
             }

@@ -11,6 +11,7 @@ using NORSAVAN.Library.ViewModels.Altitude;
 
 namespace NORSAVAN.Library.Views.Altitude
 {
+    using Point = System.Windows.Point;
     public partial class AltitudeContentView : UserControl
     {
         /// <summary>

@@ -7,6 +7,7 @@ using NORSAVAN.Library.CadUtils;
 
 namespace NORSAVAN.Library.Views.CurveDimension
 {
+    using Point = System.Windows.Point;
     /// <summary>
     /// Draws a fixed sample of the dimension labels so the user sees how prefix, postfix, colour
     /// and order settings will look before anything is placed in the drawing.

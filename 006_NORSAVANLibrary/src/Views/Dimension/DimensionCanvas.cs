@@ -6,6 +6,7 @@ using System.Windows.Media;
 
 namespace NORSAVAN.Library.Views.Dimension
 {
+    using Point = System.Windows.Point;
     /// <summary>
     /// Renders a fixed preview of dimension labelling; every property registers AffectsRender so
     /// any change redraws it.

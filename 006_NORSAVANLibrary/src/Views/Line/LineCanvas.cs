@@ -10,6 +10,7 @@ using NORSAVAN.Common.Reflection;
 using NORSAVAN.Presentation.Extensions;
 namespace NORSAVAN.Library.Views.Line
 {
+    using Point = System.Windows.Point;
     /// <summary>
     /// Preview control that draws a fixed sample outline with dimension arrows, elevation labels
     /// and target markers; every option below only changes how that sample is drawn.
@@ -40,7 +41,7 @@ namespace NORSAVAN.Library.Views.Line
         /// bindings and styles must refer to it as ArrowType.
         /// </summary>
         public static readonly DependencyProperty ArrowDesignProperty = DependencyProperty.Register(
-            nameof(ArrowType), typeof(ArrowTypeEnum), typeof(LineCanvas), new FrameworkPropertyMetadata(ArrowTypeEnum.Arrow) { AffectsRender = true });
+            nameof(ArrowType), typeof(ArrowTypeEnum), typeof(LineCanvas), new FrameworkPropertyMetadata(ArrowTypeEnum.Open) { AffectsRender = true });
 
         public static readonly DependencyProperty HasElevationDeviationProperty = DependencyProperty.Register(
             nameof(HasElevationDeviation), typeof(bool), typeof(LineCanvas), new FrameworkPropertyMetadata(false) { AffectsRender = true });
@@ -159,7 +160,7 @@ namespace NORSAVAN.Library.Views.Line
         /// offset" throughout the drawing.
         /// </summary>
         private double ArrowOffsetInternal => double.TryParse(ArrowOffset, out double offset) ? offset : 0;
-        private bool FillArrow => ArrowType == ArrowTypeEnum.FilledArrow;
+        private bool FillArrow => ArrowType == ArrowTypeEnum.Painted;
         public LineCanvas()
         {
             FontSize = 19;
@@ -192,23 +193,23 @@ namespace NORSAVAN.Library.Views.Line
 
             // With side labels at the end, the top edge stops short of the arrow and its label so
             // they do not overlap; the extra SideOffset gap applies only when an offset is set.
-            double maxOffset = PlaceLabelOnTheSide && ArrowMarkLocation == ArrowMarkLocationEnum.End ? bottomRight.X - ArrowLength - LeftRightTextOffset - firstElevation.Width - (ArrowOffsetInternal == 0 ? 0 : SideOffset) : bottomRight.X;
+            double maxOffset = PlaceLabelOnTheSide && ArrowMarkLocation == ArrowMarkLocationEnum.Inside ? bottomRight.X - ArrowLength - LeftRightTextOffset - firstElevation.Width - (ArrowOffsetInternal == 0 ? 0 : SideOffset) : bottomRight.X;
             dc.DrawLine(_rectanglePen, new Point(0, topLeft.Y), new Point(maxOffset, topLeft.Y));
 
             // Restores the short stub of the top edge between the side gap and the corner.
-            if (PlaceLabelOnTheSide && ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.End)
+            if (PlaceLabelOnTheSide && ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Inside)
             {
                 dc.DrawLine(_rectanglePen, new Point(bottomRight.X - SideOffset, topLeft.Y), topRight);
             }
 
             FormattedText secondElevation = GetTextToDraw(2.4392475, PlanTextBrush);
-            if (OnePointCorners && PlaceLabelOnTheSide && ArrowOffsetInternal != 0 && ArrowMarkLocation != ArrowMarkLocationEnum.Start)
+            if (OnePointCorners && PlaceLabelOnTheSide && ArrowOffsetInternal != 0 && ArrowMarkLocation != ArrowMarkLocationEnum.Outside)
             {
                 dc.DrawLine(_rectanglePen, topRight, new Point(bottomRight.X, topLeft.Y + SideOffset));
             }
 
             // Otherwise the line starts at topRight.Y, a Y value used as an X coordinate.
-            var minOffset = OnePointCorners && PlaceLabelOnTheSide && ArrowMarkLocation != ArrowMarkLocationEnum.Start
+            var minOffset = OnePointCorners && PlaceLabelOnTheSide && ArrowMarkLocation != ArrowMarkLocationEnum.Outside
                 ? bottomRight.X + ArrowLength + LeftRightTextOffset + secondElevation.Width + (ArrowOffsetInternal == 0 ? 0 : SideOffset)
                 : topRight.Y;
             dc.DrawLine(_rectanglePen, new Point(topRight.X, minOffset), bottomRight);
@@ -228,10 +229,10 @@ namespace NORSAVAN.Library.Views.Line
             // so that for End the arrow tip finishes at the corner; Mid and Start draw from the
             // corner itself.
             CreateArrow(dc,
-                center.GetPointOnDirection(0, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.End ? -ArrowLength
-                                         : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
-                                         : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
-                                         : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.End ? -ArrowLength - SideOffset * 2
+                center.GetPointOnDirection(0, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Inside ? -ArrowLength
+                                         : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
+                                         : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
+                                         : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Inside ? -ArrowLength - SideOffset * 2
                                          : 0),
                         center,
                         0,
@@ -243,10 +244,10 @@ namespace NORSAVAN.Library.Views.Line
             if (OnePointCorners)
             {
                 CreateArrow(dc,
-                    center.GetPointOnDirection(-90, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Start ? ArrowLength
-                                             : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
-                                             : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Start ? ArrowLength + SideOffset * 2
-                                             : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
+                    center.GetPointOnDirection(-90, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Outside ? ArrowLength
+                                             : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
+                                             : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Outside ? ArrowLength + SideOffset * 2
+                                             : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
                                              : 0),
                     center,
                     90,
@@ -256,7 +257,7 @@ namespace NORSAVAN.Library.Views.Line
 
             // The elevation label points left for End and right otherwise, keeping it on the side
             // away from the arrow.
-            if (ArrowMarkLocation == ArrowMarkLocationEnum.End)
+            if (ArrowMarkLocation == ArrowMarkLocationEnum.Inside)
             {
                 CreateAltitude(dc, center, -1, 0);
             }
@@ -270,16 +271,16 @@ namespace NORSAVAN.Library.Views.Line
         {
             DrawTarget(dc, center.X - 10, center.Y - 5);
             CreateArrow(dc,
-                center.GetPointOnDirection(0, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Start ? ArrowLength
-                                            : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
-                                            : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Start ? ArrowLength + SideOffset * 2
-                                            : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Mid ? 0
+                center.GetPointOnDirection(0, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Outside ? ArrowLength
+                                            : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
+                                            : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Outside ? ArrowLength + SideOffset * 2
+                                            : ArrowOffsetInternal != 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
                                             : 0),
                     center,
                     180,
                     2.715434,
                     TopBottomTextOffset);
-            if (ArrowMarkLocation == ArrowMarkLocationEnum.Start)
+            if (ArrowMarkLocation == ArrowMarkLocationEnum.Outside)
             {
                 CreateAltitude(dc, center, 1, 2.0493693);
             }
@@ -323,7 +324,7 @@ namespace NORSAVAN.Library.Views.Line
 
             // For non-standard zero types, an exact zero is prefixed with the first character of
             // the type's description; this needs a non-empty description.
-            if (value == 0 && ZeroType != ZeroTypeEnum.Standard)
+            if (value == 0 && ZeroType != ZeroTypeEnum.Zero)
             {
                 hValue = ZeroType.GetDescription(false).Substring(0, 1) + hValue;
             }
@@ -340,7 +341,7 @@ namespace NORSAVAN.Library.Views.Line
 
             // The leader lines are drawn only for plan labels; other label types show the text
             // alone.
-            if (LabelType == LabelTypeEnum.Plan)
+            if (LabelType == LabelTypeEnum.Callout)
             {
                 var elevationStart = center;
                 // The leader start moves SideOffset toward the offset's sign; a zero or unparsable

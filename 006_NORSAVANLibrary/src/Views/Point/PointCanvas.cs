@@ -81,7 +81,7 @@ namespace NORSAVAN.Library.Views.Point
         }
         
         public static readonly DependencyProperty ArrowDirectionProperty = DependencyProperty.Register(nameof(ArrowDirection),
-            typeof(ArrowDirectionEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(ArrowDirectionEnum.Default) { AffectsRender = true });
+            typeof(ArrowDirectionEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(ArrowDirectionEnum.AlongTheAxes) { AffectsRender = true });
 
         public ArrowDirectionEnum ArrowDirection
         {
@@ -90,7 +90,7 @@ namespace NORSAVAN.Library.Views.Point
         }
         
         public static readonly DependencyProperty ArrowTypeProperty = DependencyProperty.Register(nameof(ArrowType),
-            typeof(ArrowTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(ArrowTypeEnum.Default) { AffectsRender = true });
+            typeof(ArrowTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(ArrowTypeEnum.Open) { AffectsRender = true });
 
         public ArrowTypeEnum ArrowType
         {
@@ -121,7 +121,7 @@ namespace NORSAVAN.Library.Views.Point
         }
 
         public static readonly DependencyProperty ZeroTypeProperty = DependencyProperty.Register(nameof(ZeroType),
-            typeof(ZeroTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(ZeroTypeEnum.Default){ AffectsRender = true });
+            typeof(ZeroTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(default(ZeroTypeEnum)){ AffectsRender = true });
 
         public ZeroTypeEnum ZeroType
         {
@@ -130,7 +130,7 @@ namespace NORSAVAN.Library.Views.Point
         }
 
         public static readonly DependencyProperty LabelTypeProperty = DependencyProperty.Register(nameof(LabelType),
-            typeof(LabelTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(LabelTypeEnum.Default) { AffectsRender = true });
+            typeof(LabelTypeEnum), typeof(PointCanvas), new FrameworkPropertyMetadata(LabelTypeEnum.Text) { AffectsRender = true });
         
         public LabelTypeEnum LabelType
         {
@@ -157,7 +157,7 @@ namespace NORSAVAN.Library.Views.Point
             }
         }
 
-        private bool FillArrow => ArrowType == ArrowTypeEnum.Filled;
+        private bool FillArrow => ArrowType == ArrowTypeEnum.Painted;
 
         #endregion
         
@@ -209,7 +209,7 @@ namespace NORSAVAN.Library.Views.Point
             // Reverse direction does.
             if (Tag is CanvasBackgroundItem canvasBackgroundItem)
             {
-                if (ArrowDirection == ArrowDirectionEnum.Reverse)
+                if (ArrowDirection == ArrowDirectionEnum.AlongTheUserAxes)
                 {
                     canvasBackgroundItem.CanvasRotated = true;
                 }
@@ -227,7 +227,7 @@ namespace NORSAVAN.Library.Views.Point
             
             // Interior adds a blue guide line through the middle, 150 each way along the -45/135
             // diagonal.
-            if (ArrowDirection == ArrowDirectionEnum.Interior)
+            if (ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
                 Point iP = new Point(centerX, centerY);
                 dc.DrawLine(new Pen(Brushes.Blue, 1.0), iP.GetPointOnDirection(-45, 150), iP.GetPointOnDirection(135, 150));
@@ -247,7 +247,7 @@ namespace NORSAVAN.Library.Views.Point
         {
             // Reverse and Interior shift the marker 20 along 135 degrees; both SplitLabels
             // branches move it the same way.
-            if (ArrowDirection == ArrowDirectionEnum.Reverse || ArrowDirection == ArrowDirectionEnum.Interior)
+            if (ArrowDirection == ArrowDirectionEnum.AlongTheUserAxes || ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
                 center = SplitLabels ? center.GetPointOnDirection(135, 20) : center.GetPointOnDirection(135, 20);
                 DrawTarget(dc, center.X + 2, center.Y -7);
@@ -259,12 +259,12 @@ namespace NORSAVAN.Library.Views.Point
 
             DrawCircle(dc, center);
 
-            if (ArrowDirection == ArrowDirectionEnum.Orthogonal)
+            if (ArrowDirection == ArrowDirectionEnum.ToThePoint)
             {
                 CreateArrow(dc, center, null, 20, 4.0401114);
                 CreateAltitude(dc, center, 40, -40, false, 0);
             }
-            else if (ArrowDirection == ArrowDirectionEnum.Default)
+            else if (ArrowDirection == ArrowDirectionEnum.AlongTheAxes)
             {
                 CreateArrow(dc, center, null, 0, 3.2589754);
                 // With split labels the second arrow starts away from the circle, at twice the
@@ -293,7 +293,7 @@ namespace NORSAVAN.Library.Views.Point
         /// </summary>
         private void DrawBottomFeatureV2(DrawingContext dc, Point center)
         {
-            if (ArrowDirection == ArrowDirectionEnum.Reverse || ArrowDirection == ArrowDirectionEnum.Interior)
+            if (ArrowDirection == ArrowDirectionEnum.AlongTheUserAxes || ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
                 // Shifts the lower marker 20 along -45 degrees, opposite to the upper one, so the
                 // two groups stay apart diagonally.
@@ -307,12 +307,12 @@ namespace NORSAVAN.Library.Views.Point
 
             DrawCircle(dc, center);
 
-            if (ArrowDirection == ArrowDirectionEnum.Orthogonal)
+            if (ArrowDirection == ArrowDirectionEnum.ToThePoint)
             {
                 CreateArrow(dc, center, null, -25, 3.3605952);
                 CreateAltitude(dc, center, 40, 40, false, 2.0493693);
             }
-            else if (ArrowDirection == ArrowDirectionEnum.Default)
+            else if (ArrowDirection == ArrowDirectionEnum.AlongTheAxes)
             {
                 CreateArrow(dc, center, null, 0, 2.715434);
                 
@@ -373,7 +373,7 @@ namespace NORSAVAN.Library.Views.Point
                 
             // An exact zero gets the first character of the ZeroType description as a prefix; an
             // empty description would make Substring throw.
-            if(value == 0 && ZeroType != ZeroTypeEnum.None)
+            if(value == 0 && ZeroType != ZeroTypeEnum.Zero)
                 sValue = ReflectionHelper.GetDescription(ZeroType, false).Substring(0, 1) + sValue;
             
             var textToDraw = GetTextToDraw(sValue, ElevationTextBrush);
@@ -386,7 +386,7 @@ namespace NORSAVAN.Library.Views.Point
             // Text sits 22 above the underline, starting at its left end.
             Point topLeftCornerText = new Point(reverse ? horizontalStart.X : horizontalEnd.X, horizontalEnd.Y - TextAboveLineOffset);
            
-            if (LabelType == LabelTypeEnum.Complete)
+            if (LabelType == LabelTypeEnum.Callout)
             {
                 var arrowStart = center;
                 // A non-zero effective offset starts the leader on the circle rim, toward (dx, dy)

@@ -9,6 +9,7 @@ using NORSAVAN.Common.Extensions;
 
 namespace NORSAVAN.Library.Views.Vertical
 {
+    using Point = System.Windows.Point;
     /// <summary>
     /// Preview control that draws two perpendicular edge lines with target markers and up to three
     /// index marks per feature. Every dependency property below uses AffectsRender, so changing any
@@ -118,7 +119,7 @@ namespace NORSAVAN.Library.Views.Vertical
         /// </summary>
         public static readonly DependencyProperty ArrowDesignProperty =
             DependencyProperty.Register("ArrowType", typeof(ArrowTypeEnum), typeof(VerticalCanvas),
-                new FrameworkPropertyMetadata(ArrowTypeEnum.NotDefined) {AffectsRender = true});
+                new FrameworkPropertyMetadata(ArrowTypeEnum.Open) {AffectsRender = true});
 
         public ArrowTypeEnum ArrowType
         {
@@ -182,7 +183,7 @@ namespace NORSAVAN.Library.Views.Vertical
 
         private double ArrowLength => PlaceLabelOnTheSide ? ShortArrowLength : LongArrowLength;
 
-        private bool FillArrow => ArrowType == ArrowTypeEnum.Arrow;
+        private bool FillArrow => ArrowType == ArrowTypeEnum.Painted;
 
         public VerticalCanvas()
         {
