@@ -123,6 +123,18 @@ namespace NORSAVAN.Tests
         }
 
         [Fact]
+        public void Licence_functions_return_their_status_lists_and_refuse_without_a_login()
+        {
+            var cad = new Cad();
+            Assert.StartsWith("((\"Status\" \"authentication-required\") (\"Allowed\" 0)", cad.Run("(NORSAVAN_CheckLicense)"));
+            Assert.StartsWith("((\"Status\" \"invalid-arguments\")", cad.Run("(NORSAVAN_CheckLicense \"3578\" 5)"));
+            Assert.StartsWith("((\"Status\" \"authentication-required\")", cad.Run("(NORSAVAN_WaitLicense)"));
+            // The sign-in window cannot open here, so the refusal stands.
+            Assert.StartsWith("((\"Status\" \"authentication-required\")", cad.Run("(NORSAVAN_EnsureLicense \"3578\")"));
+            Assert.StartsWith("((\"Status\" \"cancelled\") (\"Allowed\" 0)", cad.Run("(NORSAVAN_LicenseInfo)"));
+        }
+
+        [Fact]
         public void Missing_or_undecodable_store_reads_as_no_state()
         {
             Assert.Null(_store.Read());

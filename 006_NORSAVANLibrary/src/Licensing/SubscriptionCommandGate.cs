@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -23,12 +24,15 @@ public static class SubscriptionCommandGate
         return Run(() =>
         {
             var result = WaitForResult(access.CheckAsync(code), owner);
-            if (!result.Allowed && signIn != null) result = signIn();
+            if (!result.Allowed && signIn != null) result = Window(signIn) ?? result;
             return onResult != null ? onResult(result) : result;
         });
     }
 
-    public static LicenseCheckResult Show(Func<LicenseCheckResult> show) => Run(show);
+    /// <summary>
+    /// Runs a flow that shows a window; a window that cannot open reads as "cancelled".
+    /// </summary>
+    public static LicenseCheckResult Show(Func<LicenseCheckResult> show) => Run(() => Window(show) ?? new LicenseCheckResult { Status = "cancelled" });
 
     /// <summary>
     /// Runs the preparation and waits for it; its failure reads as "server-error".
@@ -63,6 +67,19 @@ public static class SubscriptionCommandGate
         _depth++;
         try { return flow(); }
         finally { _depth--; }
+    }
+
+    /// <summary>
+    /// A window that fails to open leaves the licence state as it was: null, and a trace line.
+    /// </summary>
+    static LicenseCheckResult Window(Func<LicenseCheckResult> show)
+    {
+        try { return show(); }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            Trace.TraceWarning("Subscription window: {0}: {1}", error.GetType().Name, error.Message);
+            return null;
+        }
     }
 
     static void Wait(Task task)

@@ -10,6 +10,19 @@ using Teigha.Runtime;
 
 [assembly: ExtensionApplication(typeof(NORSAVAN.Library.Nano25.NorsaVanInitializer))]
 [assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.SubscriptionFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.BlockAnnotationFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.BlockProgressFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.DeviationMoveFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.DimensionActualDialogFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.HostCapabilityFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.LispFunctions.LabelPlacementFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.CommandManager))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Audit.AuditCommands))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Nano25.NanoBlockSetFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Nano25.NanoDimensionStyleFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Nano25.NanoDialogDiagnostics))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Nano25.NanoLispPlatformFunctions))]
+[assembly: CommandClass(typeof(NORSAVAN.Library.Nano25.TrialDiagnostics))]
 
 namespace NORSAVAN.Library.LispFunctions
 {

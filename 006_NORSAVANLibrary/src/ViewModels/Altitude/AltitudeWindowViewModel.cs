@@ -1,4 +1,3 @@
-using NORSAVAN.Common.Models;
 using NORSAVAN.Library.ViewModels.Common;
 using NORSAVAN.Model;
 using NORSAVAN.Model.Enums;
