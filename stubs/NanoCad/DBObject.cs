@@ -27,8 +27,6 @@ namespace Teigha.DatabaseServices
     {
         public TypedValue(int typeCode) : this(typeCode, null) { }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(LispDataType type) : this((int)type, null) { }
-        public TypedValue(LispDataType type, object value) : this((int)type, value) { }
         public short TypeCode { get; }
         public object Value { get; }
         public override string ToString() => $"({TypeCode},{Value})";

@@ -24,7 +24,7 @@ namespace NORSAVAN.Library.Nano25
         [LispFunction("NORSAVAN_NC25_BLOCKSET")]
         public ResultBuffer Execute(ResultBuffer arguments)
         {
-            var values = new List<TypedValue> { new(LispDataType.ListBegin) };
+            var values = new List<TypedValue> { new((int)LispDataType.ListBegin) };
             var action = string.Empty;
             try
             {
@@ -92,11 +92,11 @@ namespace NORSAVAN.Library.Nano25
                 // Pairs already added before the failure are discarded, so an error reply holds
                 // only Status and ErrorCode.
                 values.Clear();
-                values.Add(new TypedValue(LispDataType.ListBegin));
+                values.Add(new TypedValue((int)LispDataType.ListBegin));
                 NanoProfileBuffer.Pair(values, "Status", "Error");
                 NanoProfileBuffer.Pair(values, "ErrorCode", code);
             }
-            values.Add(new TypedValue(LispDataType.ListEnd));
+            values.Add(new TypedValue((int)LispDataType.ListEnd));
             return new ResultBuffer(values.ToArray());
         }
     }
