@@ -32,6 +32,20 @@ namespace Teigha.DatabaseServices
         public override string ToString() => $"({TypeCode},{Value})";
     }
 
+    /// <summary>
+    /// Walks a snapshot of a list; the typed Current is what foreach reads.
+    /// </summary>
+    public abstract class ListEnumerator<T> : IEnumerator
+    {
+        private readonly List<T> _items;
+        private int _index = -1;
+        protected ListEnumerator(List<T> items) { _items = items; }
+        public T Current => _items[_index];
+        object IEnumerator.Current => Current;
+        public bool MoveNext() => ++_index < _items.Count;
+        public void Reset() => _index = -1;
+    }
+
     public sealed class ResultBuffer : DisposableWrapper, IEnumerable
     {
         private readonly List<TypedValue> _values = new List<TypedValue>();
@@ -43,15 +57,9 @@ namespace Teigha.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class ResultBufferEnumerator : IEnumerator
+    public sealed class ResultBufferEnumerator : ListEnumerator<TypedValue>
     {
-        private readonly List<TypedValue> _values;
-        private int _index = -1;
-        internal ResultBufferEnumerator(List<TypedValue> values) { _values = values; }
-        public TypedValue Current => _values[_index];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_index < _values.Count;
-        public void Reset() => _index = -1;
+        internal ResultBufferEnumerator(List<TypedValue> items) : base(items) { }
     }
 
     public abstract partial class DBObject : RXObject, IOwnedState
@@ -253,15 +261,9 @@ namespace Teigha.DatabaseServices
         public ObjectId Value { get; }
     }
 
-    public sealed class DbDictionaryEnumerator : IEnumerator
+    public sealed class DbDictionaryEnumerator : ListEnumerator<DBDictionaryEntry>
     {
-        private readonly List<DBDictionaryEntry> _entries;
-        private int _index = -1;
-        internal DbDictionaryEnumerator(List<DBDictionaryEntry> entries) { _entries = entries; }
-        public DBDictionaryEntry Current => _entries[_index];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_index < _entries.Count;
-        public void Reset() => _index = -1;
+        internal DbDictionaryEnumerator(List<DBDictionaryEntry> items) : base(items) { }
     }
 
     public sealed class DBDictionary : DBObject, IEnumerable
@@ -313,15 +315,9 @@ namespace Teigha.DatabaseServices
         }
     }
 
-    public sealed class SymbolTableEnumerator : IEnumerator
+    public sealed class SymbolTableEnumerator : ListEnumerator<ObjectId>
     {
-        private readonly List<ObjectId> _ids;
-        private int _index = -1;
-        internal SymbolTableEnumerator(List<ObjectId> ids) { _ids = ids; }
-        public ObjectId Current => _ids[_index];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_index < _ids.Count;
-        public void Reset() => _index = -1;
+        internal SymbolTableEnumerator(List<ObjectId> items) : base(items) { }
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable
@@ -410,15 +406,9 @@ namespace Teigha.DatabaseServices
 
     public enum BlockScaling { Any = 0, Uniform = 1 }
 
-    public sealed class BlockTableRecordEnumerator : IEnumerator
+    public sealed class BlockTableRecordEnumerator : ListEnumerator<ObjectId>
     {
-        private readonly List<ObjectId> _ids;
-        private int _index = -1;
-        internal BlockTableRecordEnumerator(List<ObjectId> ids) { _ids = ids; }
-        public ObjectId Current => _ids[_index];
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++_index < _ids.Count;
-        public void Reset() => _index = -1;
+        internal BlockTableRecordEnumerator(List<ObjectId> items) : base(items) { }
     }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable
