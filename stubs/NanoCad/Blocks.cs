@@ -219,8 +219,6 @@ namespace Teigha.DatabaseServices
 
         public Point3d GetVertex(int leaderLineIndex, int index) => LineAt(leaderLineIndex)[index];
 
-        public void SetVertex(int leaderLineIndex, int index, Point3d point) => LineAt(leaderLineIndex)[index] = point;
-
         public Point3d GetFirstVertex(int leaderLineIndex) => Vertex(leaderLineIndex, 0);
 
         public Point3d GetLastVertex(int leaderLineIndex) => Vertex(leaderLineIndex, VerticesCount(leaderLineIndex) - 1);
@@ -469,7 +467,6 @@ namespace Teigha.DatabaseServices
         public CellCollectionAccessor Cells => new CellCollectionAccessor(this);
         public ColumnsCollection Columns => new ColumnsCollection(this);
         public RowsCollection Rows => new RowsCollection(this);
-        public IReadOnlyList<CellRange> MergedRanges => Merged;
 
         public void SetSize(int rows, int columns)
         {

@@ -113,8 +113,6 @@ namespace Teigha.DatabaseServices
             _database.TransactionManager.BeginWrite(this);
         }
 
-        public void DowngradeOpen() { }
-
         protected void AssertWrite()
         {
             if (!IsWriteEnabled) throw new Teigha.Runtime.Exception(ErrorStatus.NotOpenForWrite);
@@ -329,8 +327,6 @@ namespace Teigha.DatabaseServices
 
         public bool Has(string name) => !Find(name).IsNull;
 
-        public bool Has(ObjectId id) => Records.Contains(id) && !id.IsErased;
-
         public ObjectId this[string name] => Has(name) ? Find(name) : throw new Teigha.Runtime.Exception(ErrorStatus.KeyNotFound, name);
 
         public ObjectId Add(SymbolTableRecord record)
@@ -374,8 +370,6 @@ namespace Teigha.DatabaseServices
     {
         public bool IsLocked { get; set; }
         public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public Teigha.Colors.Color Color { get; set; } = Teigha.Colors.Color.FromColorIndex(Teigha.Colors.ColorMethod.ByAci, 7);
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
@@ -425,8 +419,6 @@ namespace Teigha.DatabaseServices
         public bool IsLayout { get; internal set; }
         public bool IsDynamicBlock => false;
         public bool IsFromExternalReference { get; set; }
-        public bool IsAnonymous => Name != null && Name.StartsWith("*", StringComparison.Ordinal);
-        public bool HasAttributeDefinitions => EntityIds.Any(id => !id.IsErased && id.Target is AttributeDefinition);
 
         public ObjectId AppendEntity(Entity entity)
         {

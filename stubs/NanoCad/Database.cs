@@ -311,8 +311,6 @@ namespace Teigha.DatabaseServices
 
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
 
-        public int NumberOfActiveTransactions => _stack.Count;
-
         public Transaction StartTransaction() => Push(new Transaction(this));
 
         public OpenCloseTransaction StartOpenCloseTransaction() => (OpenCloseTransaction)Push(new OpenCloseTransaction(this));

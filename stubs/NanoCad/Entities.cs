@@ -64,8 +64,6 @@ namespace Teigha.DatabaseServices
 
         public bool Visible { get; set; } = true;
 
-        public ObjectId BlockId => OwnerId;
-
         public void SetDatabaseDefaults(Database database)
         {
             _layerId = database.Clayer;

@@ -39,7 +39,6 @@ namespace Teigha.Geometry
         public double Y { get; }
         public double Z { get; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3d GetNormal() => Length == 0 ? this : this * (1 / Length);
@@ -96,14 +95,9 @@ namespace Teigha.Geometry
 
         public static Matrix3d Identity => new Matrix3d(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
 
-        public double this[int row, int column] => M[row * 4 + column];
-
         public double[] ToArray() => (double[])M.Clone();
 
         public static Matrix3d Displacement(Vector3d v) => new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double factor, Point3d center) =>
-            Displacement(center - Point3d.Origin) * new Matrix3d(new double[] { factor, 0, 0, 0, 0, factor, 0, 0, 0, 0, factor, 0, 0, 0, 0, 1 }) * Displacement(Point3d.Origin - center);
 
         /// <summary>
         /// Rotation by angle (counter-clockwise looking against the axis) about the line through center.
@@ -122,13 +116,8 @@ namespace Teigha.Geometry
             return Displacement(center - Point3d.Origin) * r * Displacement(Point3d.Origin - center);
         }
 
-        public static Matrix3d AlignCoordinateSystem(Point3d origin, Vector3d x, Vector3d y, Vector3d z) => new Matrix3d(new double[]
-        {
-            x.X, y.X, z.X, origin.X, x.Y, y.Y, z.Y, origin.Y, x.Z, y.Z, z.Z, origin.Z, 0, 0, 0, 1
-        });
-
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(Point3d.Origin.TransformBy(this),
-            Vector3d.XAxis.TransformBy(this), Vector3d.YAxis.TransformBy(this), Vector3d.ZAxis.TransformBy(this));
+            Vector3d.XAxis.TransformBy(this), new Vector3d(0, 1, 0).TransformBy(this), Vector3d.ZAxis.TransformBy(this));
 
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {

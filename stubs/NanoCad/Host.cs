@@ -146,9 +146,8 @@ namespace HostMgd.EditorInput
 
     public sealed class PromptEntityResult : PromptResult
     {
-        internal PromptEntityResult(PromptStatus status, ObjectId id, Point3d picked) : base(status) { ObjectId = id; PickedPoint = picked; }
+        internal PromptEntityResult(PromptStatus status, ObjectId id) : base(status) { ObjectId = id; }
         public ObjectId ObjectId { get; }
-        public Point3d PickedPoint { get; }
     }
 
     public sealed class PromptSelectionResult : PromptResult
@@ -168,7 +167,6 @@ namespace HostMgd.EditorInput
         public PromptPointOptions(string message) : base(message) { }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool AllowNone { get; set; }
     }
 
     public sealed class PromptCornerOptions : PromptPointOptions
@@ -309,10 +307,10 @@ namespace HostMgd.EditorInput
             {
                 var entity = id.IsValid ? id.GetObject(OpenMode.ForRead) as Entity : null;
                 if (entity != null && (options.Allowed.Count == 0 || options.Allowed.Any(a => a.ExactMatch ? entity.GetType() == a.Type : a.Type.IsInstanceOfType(entity))))
-                    return new PromptEntityResult(PromptStatus.OK, id, Point3d.Origin);
+                    return new PromptEntityResult(PromptStatus.OK, id);
                 Messages.Add(options.RejectMessage);
             }
-            return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null, Point3d.Origin);
+            return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null);
         }
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options) => GetSelection(options, null);

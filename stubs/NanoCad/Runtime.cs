@@ -138,15 +138,13 @@ namespace Teigha.Runtime
     }
 
     /// <summary>
-    /// Progress shown in the host's status bar; here it only counts.
+    /// Progress shown in the host's status bar; here it shows nothing.
     /// </summary>
     public sealed class ProgressMeter : DisposableWrapper
     {
-        public int Limit { get; private set; }
-        public int Position { get; private set; }
-        public void Start(string message) { Position = 0; }
-        public void SetLimit(int limit) { Limit = limit; }
-        public void MeterProgress() { Position++; }
+        public void Start(string message) { }
+        public void SetLimit(int limit) { }
+        public void MeterProgress() { }
         public void Stop() { }
     }
 }

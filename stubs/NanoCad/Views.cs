@@ -4,7 +4,5 @@ namespace Teigha.DatabaseServices
     public sealed class ViewTableRecord : SymbolTableRecord
     {
         public double Height { get; set; } = 297;
-        public double Width { get; set; } = 420;
-        public Teigha.Geometry.Point2d CenterPoint { get; set; }
     }
 }
