@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using HostMgd.EditorInput;
@@ -52,17 +53,27 @@ internal static class NanoWpfInput
         return CadInputSession.Begin(new WindowState(owner), () => new HostSession(editor.StartUserInteraction(handle)));
     }
 
+    const int SwHide = 0;
+    const int SwShow = 5;
+
+    [DllImport("user32.dll", EntryPoint = "ShowWindow", ExactSpelling = true)]
+    static extern bool ShowWindow(IntPtr window, int command);
+
+    /// <summary>
+    /// Hides the window through its handle: WPF ends a dialog whose Visibility is set to hidden,
+    /// a window hidden by the handle keeps its modal loop.
+    /// </summary>
     sealed class WindowState : IInputWindowState
     {
         readonly Window _window;
 
         internal WindowState(Window window) { _window = window; }
 
-        public void Activate() => _window.Visibility = Visibility.Hidden;
+        public void Activate() => ShowWindow(new WindowInteropHelper(_window).Handle, SwHide);
 
         public void Restore()
         {
-            _window.Visibility = Visibility.Visible;
+            ShowWindow(new WindowInteropHelper(_window).Handle, SwShow);
             _window.Activate();
         }
     }
