@@ -29,7 +29,7 @@ namespace NORSAVAN.Updater
         {
             return CadProcesses.Contains(processName, StringComparer.OrdinalIgnoreCase);
         }
-    
+
         /// <summary>
         /// An installer package is a compound file; anything else is rejected.
         /// </summary>
@@ -44,5 +44,5 @@ namespace NORSAVAN.Updater
                         throw new InvalidDataException("Загруженный файл не является пакетом установки MSI.");
             }
         }
-}
+    }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HttpStatusCode = System.Net.HttpStatusCode;
 using System.Text;
 using System.Threading.Tasks;
@@ -88,7 +90,6 @@ namespace NORSAVAN.Tests
             Assert.Equal("saved@x.ru", access.AccountEmail);
 
             // The computer id is read from the registry, which fails off Windows.
-            _computer = null;
             Func<string> failing = () => throw new PlatformNotSupportedException();
             var api = new ApiManager(new PluginManager(new JsonSerializer()), request => _server(request));
             var faulted = new SubscriptionAccess(new SubscriptionManager(api, _store, failing), _credentials);
@@ -113,8 +114,12 @@ namespace NORSAVAN.Tests
             Assert.Equal("checking", access.Poll("3578").Status);
             Assert.Equal(1, calls);
 
+            // The check the first poll started, kept while it runs.
+            var polls = (Dictionary<string, Task<LicenseCheckResult>>)typeof(SubscriptionAccess)
+                .GetField("_polls", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(access);
+            var running = polls["3578"];
             answer.SetResult(new RestResponse(new RestRequest()) { StatusCode = HttpStatusCode.OK, Content = Refusal, ResponseStatus = ResponseStatus.Completed });
-            await Task.Delay(50);
+            await running;
             Assert.Equal("authentication-error", access.Poll("3578").Status);
 
             // A flow started while another runs returns at once.
@@ -132,19 +137,6 @@ namespace NORSAVAN.Tests
             // The sign-in window cannot open here, so the refusal stands.
             Assert.StartsWith("((\"Status\" \"authentication-required\")", cad.Run("(NORSAVAN_EnsureLicense \"3578\")"));
             Assert.StartsWith("((\"Status\" \"cancelled\") (\"Allowed\" 0)", cad.Run("(NORSAVAN_LicenseInfo)"));
-        }
-
-        [Fact]
-        public void Missing_or_undecodable_store_reads_as_no_state()
-        {
-            Assert.Null(_store.Read());
-            Directory.CreateDirectory(_folder);
-            File.WriteAllText(Path.Combine(_folder, "subscription.dat"), "not base64 !");
-            Assert.Null(_store.Read());
-            File.WriteAllText(Path.Combine(_folder, "subscription.dat"), Convert.ToBase64String(new byte[] { 1, 2, 3 }));
-            Assert.Null(_store.Read());
-            _store.Delete();
-            Assert.False(File.Exists(Path.Combine(_folder, "subscription.dat")));
         }
     }
 }

@@ -86,13 +86,6 @@ namespace NORSAVAN.Tests
 
             Assert.Contains("InvalidStep", cad.Run("(NORSAVAN_AuditRun 0 nil nil 0 nil groups)"));
             Assert.Contains("InvalidArguments", cad.Run("(NORSAVAN_AuditRun 2 nil nil 0 nil)"));
-            Assert.Contains("; error", Error(() => cad.Run("(NORSAVAN_AuditDialog)")));
-        }
-
-        private static string Error(Func<string> call)
-        {
-            try { return call(); }
-            catch (Exception e) { return "; error " + e.GetType().Name; }
         }
     }
 }

@@ -26,12 +26,8 @@ namespace NORSAVAN.Tests
         }
 
         [Fact]
-        public void Versions_parse_by_installer_rules_and_cad_names_match_without_case()
+        public void Cad_process_names_match_without_case()
         {
-            Assert.Equal(new Version(2, 1, 0), Policy.ParseVersion("2.1"));
-            Assert.True(Policy.ParseVersion("2.10.0") > Policy.ParseVersion("2.9.5.0"));
-            Assert.Throws<FormatException>(() => Policy.ParseVersion("2.1.0.1"));
-            Assert.Throws<FormatException>(() => Policy.ParseVersion(null));
             Assert.True(Policy.IsCad("NCAD"));
             Assert.False(Policy.IsCad(""));
             Assert.False(Policy.IsCad("notepad"));

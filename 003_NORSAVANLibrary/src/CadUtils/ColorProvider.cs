@@ -24,7 +24,7 @@ namespace NORSAVAN.Library.CadUtils
                 return new RGBColor(drawingColor.R, drawingColor.G, drawingColor.B);
             }
         }
-        // Показ стандартного диалога выбора цвета AutoCAD. Возвращается
+        // Показ стандартного диалога выбора цвета nanoCAD. Возвращается
         // индекс ACI и его приблизительное RGB-представление.
         public static Tuple<int, RGBColor> GetColor(int currentIndex, RGBColor currentRgb)
         {

@@ -120,7 +120,7 @@ public class LabelPlacementFunctions
         }
         catch (Teigha.Runtime.Exception ex)
         {
-            // AutoCAD errors are reported as "CAD:" plus the status. An ArithmeticException,
+            // nanoCAD errors are reported as "CAD:" plus the status. An ArithmeticException,
             // including overflow from Convert, becomes InvalidNumericRange.
             return Error($"CAD:{ex.ErrorStatus}");
         }
