@@ -26,7 +26,7 @@ namespace NORSAVAN.Common.Extensions
         /// Null parses as zero. NaN and infinity are rejected.
         /// </summary>
         public static double ToDouble(this string str) {
-		    double result = Convert.ToDouble((str ?? string.Empty).Replace(",", "."), new CultureInfo("en-US"));
+		    double result = Convert.ToDouble(str?.Replace(",", "."), new CultureInfo("en-US"));
 		    if (double.IsNaN(result) || double.IsInfinity(result))
 		    {
 		        throw new FormatException("A finite number is required.");
