@@ -13,19 +13,21 @@ namespace NORSAVAN.Common.IO.File
     	private ConcurrentDictionary<string, FileAccessLocker.Locker> dictionary = new ConcurrentDictionary<string, Locker>();
 		public IDisposable Lock(string filePath)
 		{
-			// Two callers may both try to add, but TryAdd keeps only one entry, so both end up
-			// with the same locker.
-			if (!dictionary.ContainsKey(filePath))
+			while (true)
 			{
-				dictionary.TryAdd(filePath, new Locker());
-			}
-			// If the entry is removed by DeleteLock between the add and this read, locker is null
-			// and Init throws.
-			dictionary.TryGetValue(filePath, out Locker locker);
+				// Two callers may both try to add, but GetOrAdd keeps only one entry, so both end up
+				// with the same locker.
+				Locker locker = dictionary.GetOrAdd(filePath, _ => new Locker());
 
-			// Blocks until this thread holds the write lock. The returned object releases it on
-			// Dispose.
-			return locker.Init();
+				// Blocks until this thread holds the write lock. The returned object releases it on
+				// Dispose. If DeleteLock removed the entry meanwhile, release it and try again.
+				locker.Init();
+				if (dictionary.TryGetValue(filePath, out Locker current) && current == locker)
+				{
+					return locker;
+				}
+				locker.Dispose();
+			}
 		}
 
 		public bool IsLocked(string filePath)
@@ -42,7 +44,10 @@ namespace NORSAVAN.Common.IO.File
 				// keeps using the removed instance.
 				using (locker.Init())
 				{
-					dictionary.TryRemove(filePath, out Locker _);
+					if (dictionary.TryGetValue(filePath, out Locker current) && current == locker)
+					{
+						dictionary.TryRemove(filePath, out Locker _);
+					}
 				}
 			}
 		}
