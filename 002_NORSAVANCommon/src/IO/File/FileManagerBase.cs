@@ -43,7 +43,7 @@ namespace NORSAVAN.Common.IO.File
 		{
 			// Save is the only operation that creates a missing parent folder.
 			string directoryPath = Path.GetDirectoryName(filePath);
-			if (!System.IO.Directory.Exists(directoryPath))
+			if (!directoryPath.IsNullOrWhiteSpace() && !System.IO.Directory.Exists(directoryPath))
 			{
 				System.IO.Directory.CreateDirectory(directoryPath);
 			}
@@ -75,10 +75,12 @@ namespace NORSAVAN.Common.IO.File
 
         public void Copy(string sourceFilePath, string destFilePath, bool overwrite = true, int? numberRetries = null)
         {
-			// Source then destination are locked in that order. Two copies running in opposite
-			// directions could each hold one lock and wait for the other.
-			using (_locker.Lock(sourceFilePath))
-			using (_locker.Lock(destFilePath))
+			// Both paths are locked in ordinal order, so copies running in opposite directions
+			// take the locks in the same order.
+			string firstPath = string.CompareOrdinal(sourceFilePath, destFilePath) <= 0 ? sourceFilePath : destFilePath;
+			string secondPath = firstPath == sourceFilePath ? destFilePath : sourceFilePath;
+			using (_locker.Lock(firstPath))
+			using (_locker.Lock(secondPath))
 			{
 				ActionsHelper.TryExecuteManyTimesWithTimeoutOrThrow(() => System.IO.File.Copy(sourceFilePath, destFilePath, overwrite),
 					numberRetries ?? NumberOfRetries,
