@@ -16,11 +16,11 @@ namespace NORSAVAN.Common.Reflection
 
         /// <summary>
         /// The member is found by ToString, so a combined flags value or an undefined number finds
-        /// no field and GetAttribute is then called on null.
+        /// no field and null is then returned.
         /// </summary>
         public static T GetAttribute<T>(this Enum value, bool inherit = false) where T: Attribute
         {
-            return value.GetType().GetField(value.ToString()).GetAttribute<T>(inherit);
+            return value.GetType().GetField(value.ToString())?.GetAttribute<T>(inherit);
         }
 
         /// <summary>
