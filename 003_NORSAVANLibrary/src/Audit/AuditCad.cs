@@ -89,7 +89,8 @@ namespace NORSAVAN.Library.Audit
             buffer.Add(new TypedValue((int)LispDataType.ListEnd));
             using ResultBuffer result = (ResultBuffer)Autodesk.AutoCAD.ApplicationServices.Core.Application.Invoke(buffer);
             // The Lisp result is expected as a list of records, one record per entity.
-            return ReadGroup(name, ReadList(result), false);
+            List<object> root = ReadList(result);
+            return ReadGroup(name, root.Count == 1 && root[0] is List<object> records ? records : root, false);
         }
 
         /// <summary>
