@@ -164,10 +164,10 @@ namespace NORSAVAN.Library.CadUtils
         internal static int Side(string name)
         {
             if (!SupportedName(name)) throw new ArgumentException("UnsupportedBlockReference");
-            // Returns -1 only when "_LEFT_" starts right after the prefix (index 7 for
-            // "NORSAVAN_V_" names, 5 otherwise), and 1 for every other name.
+            // Returns -1 only when "_LEFT_" starts right after the prefix (index 10 for
+            // "NORSAVAN_V_" names, 8 otherwise), and 1 for every other name.
             return name.IndexOf("_LEFT_", StringComparison.OrdinalIgnoreCase)
-                != (name.StartsWith("NORSAVAN_V_", StringComparison.OrdinalIgnoreCase) ? 7 : 5) ? 1 : -1;
+                != (name.StartsWith("NORSAVAN_V_", StringComparison.OrdinalIgnoreCase) ? "NORSAVAN_V".Length : "NORSAVAN".Length) ? 1 : -1;
         }
 
         internal static Point3d HomePosition(DeviationAssembly assembly, int index,
