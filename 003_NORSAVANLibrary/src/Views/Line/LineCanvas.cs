@@ -169,9 +169,9 @@ namespace NORSAVAN.Library.Views.Line
             {
                 dc.DrawLine(_rectanglePen, p2, new(p1.X, p0.Y + SideOffset));
             }
-            // This start Y uses an X-based length when corners are one-point with side labels;
-            // otherwise the vertical edge runs corner to corner.
-            dc.DrawLine(_rectanglePen, new(p2.X, OnePointCorners && PlaceLabelOnTheSide && ArrowMarkLocation != ArrowMarkLocationEnum.OneAtTop ? p1.X + ArrowLength + LeftRightTextOffset + text.Width + (ArrowOffsetInternal == 0 ? 0 : SideOffset) : p2.Y), p1);
+            // This start Y sits below the top corner, past the arrow and its label, when corners
+            // are one-point with side labels; otherwise the vertical edge runs corner to corner.
+            dc.DrawLine(_rectanglePen, new(p2.X, OnePointCorners && PlaceLabelOnTheSide && ArrowMarkLocation != ArrowMarkLocationEnum.OneAtTop ? p2.Y + ArrowLength + LeftRightTextOffset + text.Width + (ArrowOffsetInternal == 0 ? 0 : SideOffset) : p2.Y), p1);
             dc.DrawLine(_rectanglePen, new(0, p1.Y), p1);
             DrawTopFeature2(dc, p0);
             // The bottom feature is anchored 40 px above the bottom corner.
