@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NORSAVAN.Library.Audit;
 using NORSAVAN.Library.Nano25;
 using Xunit;
@@ -86,6 +87,19 @@ namespace NORSAVAN.Tests
 
             Assert.Contains("InvalidStep", cad.Run("(NORSAVAN_AuditRun 0 nil nil 0 nil groups)"));
             Assert.Contains("InvalidArguments", cad.Run("(NORSAVAN_AuditRun 2 nil nil 0 nil)"));
+        }
+
+        [Fact]
+        public void Audit_dialog_pick_reads_the_records_the_script_returns_as_one_list()
+        {
+            var cad = new Cad();
+            cad.Run(@"(setq a (entmakex '((0 . ""TEXT"") (10 0 0 0) (1 . ""5"") (40 . 2.5))) b (entmakex '((0 . ""TEXT"") (10 9 0 0) (1 . ""-3"") (40 . 2.5))))
+                      (defun NORSAVAN:AuditReadSample (ids) '(((""Plan"" ""mm"" ""5"" 2.5))))
+                      (defun NORSAVAN:AuditRead (ids) '(((""Plan"" ""mm"" ""5"")) ((""Plan"" ""mm"" ""-3""))))
+                      (host:answer a) (host:answer (list a b))");
+            var group = AuditCad.Pick(HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument, "Колонны");
+            Assert.Equal(new[] { 5.0, -3.0 }, group.Values.Select(value => value.Value));
+            Assert.Equal(2.5, group.SampleHeight);
         }
     }
 }

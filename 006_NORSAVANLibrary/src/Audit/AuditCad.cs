@@ -109,7 +109,7 @@ namespace NORSAVAN.Library.Audit
             request.Add(new TypedValue((int)LispDataType.ListEnd));
 
             using var returned = Application.Invoke(request);
-            return ReadGroup(name, ReadList(returned), false);
+            return ReadGroup(name, ReadList(returned).FirstOrDefault() as List<object> ?? new List<object>(), false);
         }
 
         /// <summary>
