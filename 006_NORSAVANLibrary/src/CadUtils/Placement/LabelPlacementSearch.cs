@@ -85,10 +85,10 @@ public sealed class Shape2
             // length units of the text height.
             return Math.Abs(SignedArea(ClipPolygon(a.Points, b.Points))) / height;
         }
-        // Only the first segment of an open shape is measured against the polygon; longer
-        // polylines count their first edge only.
-        if (a.Filled) return ClipLength(b.Points[0], b.Points[1], a.Points);
-        if (b.Filled) return ClipLength(a.Points[0], a.Points[1], b.Points);
+        // Every segment of an open shape is clipped against the polygon and the clipped lengths
+        // are summed.
+        if (a.Filled) return Enumerable.Range(0, b.Points.Length - 1).Sum(i => ClipLength(b.Points[i], b.Points[i + 1], a.Points));
+        if (b.Filled) return Enumerable.Range(0, a.Points.Length - 1).Sum(i => ClipLength(a.Points[i], a.Points[i + 1], b.Points));
         P2 u = a.Points[1] - a.Points[0], v = b.Points[1] - b.Points[0], w = b.Points[0] - a.Points[0];
         double den = P2.Cross(u, v);
         if (Math.Abs(den) < 1e-14 * Math.Max(1e-12, u.Length * v.Length))
