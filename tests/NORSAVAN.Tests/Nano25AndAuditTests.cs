@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NORSAVAN.Library.Audit;
 using NORSAVAN.Library.Nano25;
+using Teigha.DatabaseServices;
 using Xunit;
 
 namespace NORSAVAN.Tests
@@ -18,6 +19,8 @@ namespace NORSAVAN.Tests
             Assert.Contains("(\"Stage\" \"NotCalled\")", cad.Run("(NORSAVAN_NC25_DIALOG_STATUS)"));
             cad.Run("(setq mt (entmakex '((0 . \"MTEXT\") (10 0 0 0) (1 . \"+1.5\") (40 . 2.5))))");
             Assert.Equal("\"OK\"", cad.Run("(NORSAVAN_NC25_SetNonAnnotative mt)"));
+            using (var transaction = HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database.TransactionManager.StartTransaction())
+                Assert.True(((MText)transaction.GetObject((ObjectId)cad.Eval("mt"), OpenMode.ForRead)).BackgroundFill);
             Assert.Equal("\"ExpectedTextOrMLeader\"", cad.Run("(NORSAVAN_NC25_SetNonAnnotative (entmakex '((0 . \"LINE\") (10 0 0 0) (11 1 0 0))))"));
             Assert.Equal("\"InvalidArguments\"", cad.Run("(NORSAVAN_NC25_SetNonAnnotative)"));
         }

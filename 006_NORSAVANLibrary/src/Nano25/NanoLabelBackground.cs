@@ -14,7 +14,8 @@ internal static class NanoLabelBackground
     internal static void UseDrawingBackground(MText text)
     {
         if (text is null) throw new ArgumentNullException(nameof(text));
-        // Only the fill flag is set; the fill color is left as the drawing's background.
+        // The fill flag is set and the fill color is left as the drawing's background.
+        text.BackgroundFill = true;
         text.UseBackgroundColor = true;
     }
 
