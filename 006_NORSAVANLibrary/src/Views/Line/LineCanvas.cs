@@ -208,9 +208,10 @@ namespace NORSAVAN.Library.Views.Line
                 dc.DrawLine(_rectanglePen, topRight, new Point(bottomRight.X, topLeft.Y + SideOffset));
             }
 
-            // Otherwise the line starts at topRight.Y, a Y value used as an X coordinate.
+            // With one-point corners and side labels, the right edge starts below the arrow and its
+            // label; otherwise it runs from the top corner.
             var minOffset = OnePointCorners && PlaceLabelOnTheSide && ArrowMarkLocation != ArrowMarkLocationEnum.Outside
-                ? bottomRight.X + ArrowLength + LeftRightTextOffset + secondElevation.Width + (ArrowOffsetInternal == 0 ? 0 : SideOffset)
+                ? topRight.Y + ArrowLength + LeftRightTextOffset + secondElevation.Width + (ArrowOffsetInternal == 0 ? 0 : SideOffset)
                 : topRight.Y;
             dc.DrawLine(_rectanglePen, new Point(topRight.X, minOffset), bottomRight);
 
