@@ -55,6 +55,22 @@ namespace NORSAVAN.Tests
             Assert.Contains("(\"" + setting + "\" " + value + ")", Lisp(window.Content.GetModel()));
         }
 
+        [Theory]
+        [InlineData("Dimension.DimensionWindowViewModel")]
+        [InlineData("CurveDimension.CurveDimensionWindowViewModel")]
+        public void A_loaded_profile_is_unchanged_when_its_hidden_label_keeps_a_prefix(string windowType)
+        {
+            var type = typeof(PointWindowViewModel).Assembly.GetType("NORSAVAN.Library.ViewModels." + windowType);
+            dynamic window = typeof(AutofacConfig).GetMethod(nameof(AutofacConfig.Resolve)).MakeGenericMethod(type).Invoke(null, null);
+            window.Init();
+            dynamic content = window.Content;
+            dynamic profile = content.GetModel();
+            profile.ShowDesignDimension = 0;
+            profile.DesignDimensionPrefix = "ab";
+            content.Init(profile);
+            Assert.False(content.IsDirty);
+        }
+
         [Fact]
         public void Actual_dimension_dialog_state_goes_through_the_lisp_buffer_unchanged()
         {

@@ -163,11 +163,11 @@ namespace NORSAVAN.Library.ViewModels.CurveDimension
                 || ShowDesignDimension != _profile.ShowDesignDimension.ToBool()
                 || ShowActualDimension != _profile.ShowActualDimension.ToBool()
                 || DimensionOrder != _profile.DimensionOrder
-                || DesignDimensionPrefix != _profile.DesignDimensionPrefix
-                || DesignDimensionPostfix != _profile.DesignDimensionPostfix
+                || (ShowDesignDimension && DesignDimensionPrefix != _profile.DesignDimensionPrefix)
+                || (ShowDesignDimension && DesignDimensionPostfix != _profile.DesignDimensionPostfix)
                 || DesignDimensionColor != _profile.DesignDimensionColor
-                || ActualDimensionPrefix != _profile.ActualDimensionPrefix
-                || ActualDimensionPostfix != _profile.ActualDimensionPostfix
+                || (ShowActualDimension && ActualDimensionPrefix != _profile.ActualDimensionPrefix)
+                || (ShowActualDimension && ActualDimensionPostfix != _profile.ActualDimensionPostfix)
                 || ActualDimensionColor != _profile.ActualDimensionColor
                 || TextStyle != _profile.TextStyle
                 || Layer.GetModel() != _profile.Layer);
