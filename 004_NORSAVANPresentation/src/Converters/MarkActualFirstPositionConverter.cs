@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the actual mark first: TADSD or SDTAD.
+	/// True when the order puts the actual mark first: ActualDeviationDesign or ActualDesignDeviation.
 	/// </summary>
 	public class MarkActualFirstPositionConverter : ValueConverterBase
 	{

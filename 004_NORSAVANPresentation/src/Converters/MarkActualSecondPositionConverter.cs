@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the actual mark second: SATDEV or DSDTA.
+	/// True when the order puts the actual mark second: DesignActualDeviation or DeviationActualDesign.
 	/// </summary>
 	public class MarkActualSecondPositionConverter : ValueConverterBase
 	{

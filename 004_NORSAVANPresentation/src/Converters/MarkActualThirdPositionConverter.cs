@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the actual mark third: ADSDT or DEVSAT.
+	/// True when the order puts the actual mark third: DeviationDesignActual or DesignDeviationActual.
 	/// </summary>
 	public class MarkActualThirdPositionConverter : ValueConverterBase
 	{

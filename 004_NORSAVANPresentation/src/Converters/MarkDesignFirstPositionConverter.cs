@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the design mark first: SATDEV or DEVSAT.
+	/// True when the order puts the design mark first: DesignActualDeviation or DesignDeviationActual.
 	/// </summary>
 	public class MarkDesignFirstPositionConverter : ValueConverterBase
 	{

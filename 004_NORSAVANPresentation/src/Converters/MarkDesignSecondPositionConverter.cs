@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the design mark second: SDTAD or ADSDT.
+	/// True when the order puts the design mark second: ActualDesignDeviation or DeviationDesignActual.
 	/// </summary>
 	public class MarkDesignSecondPositionConverter : ValueConverterBase
 	{

@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the design mark third: TADSD or DSDTA.
+	/// True when the order puts the design mark third: ActualDeviationDesign or DeviationActualDesign.
 	/// </summary>
 	public class MarkDesignThirdPositionConverter : ValueConverterBase
 	{

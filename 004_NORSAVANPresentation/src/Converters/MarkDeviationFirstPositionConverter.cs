@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the deviation mark first: ADSDT or DSDTA.
+	/// True when the order puts the deviation mark first: DeviationDesignActual or DeviationActualDesign.
 	/// </summary>
 	public class MarkDeviationFirstPositionConverter : ValueConverterBase
 	{

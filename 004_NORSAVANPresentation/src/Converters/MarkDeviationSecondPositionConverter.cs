@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the deviation mark second: TADSD or DEVSAT.
+	/// True when the order puts the deviation mark second: ActualDeviationDesign or DesignDeviationActual.
 	/// </summary>
 	public class MarkDeviationSecondPositionConverter : ValueConverterBase
 	{

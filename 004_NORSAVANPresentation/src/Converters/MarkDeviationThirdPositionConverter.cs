@@ -5,7 +5,7 @@ using NORSAVAN.Model.Enums;
 namespace NORSAVAN.Presentation.Converters
 {
 	/// <summary>
-	/// True when the order puts the deviation mark third: SDTAD or SATDEV.
+	/// True when the order puts the deviation mark third: ActualDesignDeviation or DesignActualDeviation.
 	/// </summary>
 	public class MarkDeviationThirdPositionConverter : ValueConverterBase
 	{
