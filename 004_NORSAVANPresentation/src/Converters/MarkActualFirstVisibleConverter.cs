@@ -14,8 +14,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ActualDeviationDesign || campass == MarkOrderEnum.ActualDesignDeviation)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.ActualDeviationDesign || order == MarkOrderEnum.ActualDesignDeviation)
 				{
 					return Visibility.Visible;
 				}

@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.DesignActualDeviation || campass == MarkOrderEnum.DeviationActualDesign)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.DesignActualDeviation || order == MarkOrderEnum.DeviationActualDesign)
 				{
 					return true;
 				}

@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.DesignActualDeviation || campass == MarkOrderEnum.DesignDeviationActual)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.DesignActualDeviation || order == MarkOrderEnum.DesignDeviationActual)
 				{
 					return true;
 				}

@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ActualDesignDeviation || campass == MarkOrderEnum.DeviationDesignActual)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.ActualDesignDeviation || order == MarkOrderEnum.DeviationDesignActual)
 				{
 					return true;
 				}

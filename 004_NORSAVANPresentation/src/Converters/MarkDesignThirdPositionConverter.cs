@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ActualDeviationDesign || campass == MarkOrderEnum.DeviationActualDesign)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.ActualDeviationDesign || order == MarkOrderEnum.DeviationActualDesign)
 				{
 					return true;
 				}

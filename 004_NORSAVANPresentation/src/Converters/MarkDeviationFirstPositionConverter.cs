@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.DeviationDesignActual || campass == MarkOrderEnum.DeviationActualDesign)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.DeviationDesignActual || order == MarkOrderEnum.DeviationActualDesign)
 				{
 					return true;
 				}

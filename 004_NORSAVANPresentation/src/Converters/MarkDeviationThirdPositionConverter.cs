@@ -13,8 +13,8 @@ namespace NORSAVAN.Presentation.Converters
 		{
 			try
 			{
-				var campass = (MarkOrderEnum)value;
-				if (campass == MarkOrderEnum.ActualDesignDeviation || campass == MarkOrderEnum.DesignActualDeviation)
+				var order = (MarkOrderEnum)value;
+				if (order == MarkOrderEnum.ActualDesignDeviation || order == MarkOrderEnum.DesignActualDeviation)
 				{
 					return true;
 				}
