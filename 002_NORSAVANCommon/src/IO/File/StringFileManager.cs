@@ -17,8 +17,7 @@ namespace NORSAVAN.Common.IO.File
 
 		protected override string ReadInternal(string filePath)
 		{
-            string data = System.IO.File.ReadAllText(filePath, _encoding);
-			return data;
+			return System.IO.File.ReadAllText(filePath, _encoding);
         }
 
 		protected override void SaveInternal(string obj, string filePath)
