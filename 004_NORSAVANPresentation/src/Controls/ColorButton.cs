@@ -17,11 +17,11 @@ public class ColorButton : Button
         nameof(Color),
         typeof(RGBColor),
         typeof(ColorButton),
-        new PropertyMetadata((s, e) => ((ColorButton)s).OnHexColorChanged())
+        new PropertyMetadata((s, e) => ((ColorButton)s).OnColorChanged())
     );
 
     /// <summary>
-    /// Brush is set by OnHexColorChanged after every Color change, so a value set directly is
+    /// Brush is set by OnColorChanged after every Color change, so a value set directly is
     /// replaced on the next Color change.
     /// </summary>
     public static readonly DependencyProperty BrushProperty = DependencyProperty.Register(
@@ -42,7 +42,7 @@ public class ColorButton : Button
         set => this.SetValue(BrushProperty, value);
     }
 
-    private void OnHexColorChanged()
+    private void OnColorChanged()
     {
         // The converter is called directly and ignores target type, parameter and culture here, so
         // nulls are passed for them.
