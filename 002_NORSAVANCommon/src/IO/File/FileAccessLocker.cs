@@ -21,7 +21,7 @@ namespace NORSAVAN.Common.IO.File
 
 				// Blocks until this thread holds the write lock. The returned object releases it on
 				// Dispose. If DeleteLock removed the entry meanwhile, release it and try again.
-				locker.Init();
+				locker.Acquire();
 				if (dictionary.TryGetValue(filePath, out Locker current) && current == locker)
 				{
 					return locker;
@@ -42,7 +42,7 @@ namespace NORSAVAN.Common.IO.File
 			{
 				// Removal waits for any current holder, but a thread already holding this locker
 				// keeps using the removed instance.
-				using (locker.Init())
+				using (locker.Acquire())
 				{
 					if (dictionary.TryGetValue(filePath, out Locker current) && current == locker)
 					{
@@ -59,25 +59,25 @@ namespace NORSAVAN.Common.IO.File
 			/// it calls Delete.
 			/// </summary>
 			private readonly ReaderWriterLockSlim _locker = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
-			private bool _wasLocked;
+			private bool _isLocked;
 
-			public Locker Init()
+			public Locker Acquire()
 			{
 				_locker.EnterWriteLock();
-				_wasLocked = true;
+				_isLocked = true;
 				return this;
 			}
 
 			/// <summary>
 			/// Shows whether any holder is inside the lock, not which thread holds it.
 			/// </summary>
-			public bool IsLocked => _wasLocked;
+			public bool IsLocked => _isLocked;
 
             public void Dispose()
 			{
 
 				_locker.ExitWriteLock();
-				_wasLocked = false;
+				_isLocked = false;
 			}
 		}
 	}
