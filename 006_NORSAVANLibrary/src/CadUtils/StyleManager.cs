@@ -99,30 +99,30 @@ namespace NORSAVAN.Library.CadUtils
 
         public static string GetCurrentMLeaderStyle()
         {
-            var sdvd = string.Empty;
+            var styleName = string.Empty;
             var id = DataProvider.Db.MLeaderstyle;
             using (var tr = DataProvider.Transaction)
             {
                 // If the current leader style id does not open as a leader style, the empty string
                 // is returned.
-                if (tr.GetObject(id, OpenMode.ForRead) is MLeaderStyle str) { sdvd = str.Name; }
+                if (tr.GetObject(id, OpenMode.ForRead) is MLeaderStyle str) { styleName = str.Name; }
                 tr.Commit();
             }
-            return sdvd;
+            return styleName;
         }
 
         public static string GetCurrentMTextStyle()
         {
-            var sdvd = string.Empty;
+            var styleName = string.Empty;
             var id = DataProvider.Db.Textstyle;
             using (var tr = DataProvider.Transaction)
             {
                 // The empty string is returned when the current text style cannot be read as a
                 // text style record.
-                if (tr.GetObject(id, OpenMode.ForRead) is TextStyleTableRecord str) { sdvd = str.Name; }
+                if (tr.GetObject(id, OpenMode.ForRead) is TextStyleTableRecord str) { styleName = str.Name; }
                 tr.Commit();
             }
-            return sdvd;
+            return styleName;
         }
     }
 }
