@@ -14,13 +14,13 @@ internal static class CadHostCapabilities
         {
             foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
             {
-                var cai = a.GetType("Autodesk.Civil.ApplicationServices.CivilApplication", false);
-                if (cai == null) continue;
+                var civilApplication = a.GetType("Autodesk.Civil.ApplicationServices.CivilApplication", false);
+                if (civilApplication == null) continue;
                 try
                 {
                     // True only when a Civil document is active. Any failure inside the getter is
                     // treated as no support.
-                    return cai.GetProperty("ActiveDocument")?.GetValue(null, null) != null;
+                    return civilApplication.GetProperty("ActiveDocument")?.GetValue(null, null) != null;
                 }
                 catch (TargetInvocationException)
                 {
