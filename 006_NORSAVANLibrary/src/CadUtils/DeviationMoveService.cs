@@ -214,13 +214,13 @@ namespace NORSAVAN.Library.CadUtils
             if(version == 2)
             {
                 using var data = entity.GetXDataForApplication(GeometryApp);
-                var values2 = data?.AsArray();
+                var geometry = data?.AsArray();
                 // Expects the application name first, then the anchor, then one point per block,
                 // so the length is count + 2.
-                if(values2 == null || values2.Length != count+2 || values2.Skip(1).Any(value => value.TypeCode != 1011 || value.Value is not Point3d))
+                if(geometry == null || geometry.Length != count+2 || geometry.Skip(1).Any(value => value.TypeCode != 1011 || value.Value is not Point3d))
                     throw new ArgumentException("BrokenMoveGeometry");
-                record.Anchor = (Point3d)values2[1].Value;
-                for(int i=0;i<count;i++) record.HomePositions[i] = (Point3d)values2[i+2].Value;
+                record.Anchor = (Point3d)geometry[1].Value;
+                for(int i=0;i<count;i++) record.HomePositions[i] = (Point3d)geometry[i+2].Value;
             }
             return record;
         }
