@@ -44,23 +44,23 @@ public sealed class NanoDimensionStyleFunctions
 
             // Error paths return early without committing; the transaction is only read from, so
             // disposing it is enough.
-            var values2 = new System.Collections.Generic.List<TypedValue>{
+            var reply = new System.Collections.Generic.List<TypedValue>{
                 new((int)LispDataType.ListBegin)
             };
-            NanoProfileBuffer.Pair(values2, "Status", "OK");
-            NanoProfileBuffer.Pair(values2, "Style", name);
-            NanoProfileBuffer.Pair(values2, "Factor", style.Dimlfac);
-            NanoProfileBuffer.Pair(values2, "Precision", style.Dimdec);
-            NanoProfileBuffer.Pair(values2, "RawTextHeight", style.Dimtxt);
-            NanoProfileBuffer.Pair(values2, "FixedTextHeight", fixedHeight);
+            NanoProfileBuffer.Pair(reply, "Status", "OK");
+            NanoProfileBuffer.Pair(reply, "Style", name);
+            NanoProfileBuffer.Pair(reply, "Factor", style.Dimlfac);
+            NanoProfileBuffer.Pair(reply, "Precision", style.Dimdec);
+            NanoProfileBuffer.Pair(reply, "RawTextHeight", style.Dimtxt);
+            NanoProfileBuffer.Pair(reply, "FixedTextHeight", fixedHeight);
             // Reports the height the dialog should use, derived from the style height and the text
             // style's fixed height, alongside both raw inputs.
-            NanoProfileBuffer.Pair(values2, "TextHeight",
+            NanoProfileBuffer.Pair(reply, "TextHeight",
                 DimensionStyleMetrics.EffectiveHeight(style.Dimtxt, fixedHeight));
-            NanoProfileBuffer.Pair(values2, "Gap", style.Dimgap);
-            NanoProfileBuffer.Pair(values2, "OverallScale", style.Dimscale);
-            NanoProfileBuffer.Pair(values2, "ArrowSize", style.Dimasz);
-            NanoProfileBuffer.Pair(values2, "Annotative", style.Annotative == AnnotativeStates.True ? 1 : 0);
+            NanoProfileBuffer.Pair(reply, "Gap", style.Dimgap);
+            NanoProfileBuffer.Pair(reply, "OverallScale", style.Dimscale);
+            NanoProfileBuffer.Pair(reply, "ArrowSize", style.Dimasz);
+            NanoProfileBuffer.Pair(reply, "Annotative", style.Annotative == AnnotativeStates.True ? 1 : 0);
 
             if (values.Length == 2)
             {
@@ -75,18 +75,18 @@ public sealed class NanoDimensionStyleFunctions
                 // the requested one; all three are reported.
                 var current = (DimStyleTableRecord)transaction.GetObject(document.Database.Dimstyle, OpenMode.ForRead);
                 var applied = (DimStyleTableRecord)transaction.GetObject(dimension.DimensionStyle, OpenMode.ForRead);
-                NanoProfileBuffer.Pair(values2, "CurrentStyle", current.Name);
-                NanoProfileBuffer.Pair(values2, "AppliedStyle", applied.Name);
+                NanoProfileBuffer.Pair(reply, "CurrentStyle", current.Name);
+                NanoProfileBuffer.Pair(reply, "AppliedStyle", applied.Name);
                 // Object values come from the entity itself and can differ from the named style's
                 // values.
-                NanoProfileBuffer.Pair(values2, "ObjectScale", dimension.Dimscale);
-                NanoProfileBuffer.Pair(values2, "ObjectTextHeight", dimension.Dimtxt);
-                NanoProfileBuffer.Pair(values2, "ObjectArrowSize", dimension.Dimasz);
-                NanoProfileBuffer.Pair(values2, "ObjectFactor", dimension.Dimlfac);
+                NanoProfileBuffer.Pair(reply, "ObjectScale", dimension.Dimscale);
+                NanoProfileBuffer.Pair(reply, "ObjectTextHeight", dimension.Dimtxt);
+                NanoProfileBuffer.Pair(reply, "ObjectArrowSize", dimension.Dimasz);
+                NanoProfileBuffer.Pair(reply, "ObjectFactor", dimension.Dimlfac);
             }
-            values2.Add(new TypedValue((int)LispDataType.ListEnd));
+            reply.Add(new TypedValue((int)LispDataType.ListEnd));
 
-            return new ResultBuffer(values2.ToArray());
+            return new ResultBuffer(reply.ToArray());
         }
         catch (Teigha.Runtime.Exception error) { return Error("CAD:" + error.ErrorStatus); }
         catch (System.ArgumentException error) { return Error(error.Message); }
