@@ -38,7 +38,6 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
     internal static AuditReport Build(IReadOnlyList<AuditGroup> groups, AuditOptions options)
     {
         var (step, from, to, vertical) = options;
-        var upper = to;
         if (!double.IsFinite(step) || step <= 0)
         {
             throw new ArgumentException("InvalidStep");
@@ -74,15 +73,15 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
         // Without explicit bounds the range widens to whole steps: values -3.2..7.1 with step 2
         // give -4..8.
         var lower = from ?? Math.Floor(SnapInteger(allNumbers.Min() / step)) * step;
-        var upper2 = upper ?? Math.Ceiling(SnapInteger(allNumbers.Max() / step)) * step;
+        var upper = to ?? Math.Ceiling(SnapInteger(allNumbers.Max() / step)) * step;
         // All values equal on a step multiple give lower == upper; one step is added so at least
         // one interval exists.
-        if (from is null && upper2 <= lower)
+        if (from is null && upper <= lower)
         {
-            upper2 = lower + step;
+            upper = lower + step;
         }
 
-        var intervals = Math.Ceiling(SnapInteger((upper2 - lower) / step));
+        var intervals = Math.Ceiling(SnapInteger((upper - lower) / step));
         if (!double.IsFinite(intervals) || intervals > MaxIntervals || intervals < 1)
         {
             throw new ArgumentException("InvalidIntervalCount");
@@ -91,7 +90,7 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
         var boundaries = Enumerable.Range(0, (int)intervals + 1).Select(index => lower + index * step).ToArray();
         // The last edge is pinned to the upper bound, so a range not divisible by step gets a
         // narrower final interval.
-        boundaries[boundaries.Length - 1] = upper2;
+        boundaries[boundaries.Length - 1] = upper;
         // Rejects edges that collapse when step is tiny relative to the bounds.
         if (boundaries.Zip(boundaries.Skip(1), (left, right) => right <= left).Any(equal => equal))
         {
@@ -133,14 +132,14 @@ internal sealed record AuditReport(string[] Headers, string[][] Rows, double Fro
 
         if (!vertical)
         {
-            return new(headers, rows.ToArray(), lower, upper2, outside);
+            return new(headers, rows.ToArray(), lower, upper, outside);
         }
 
         var transposedHeaders = new[] { "Показатель" }.Concat(rows.Select(row => row[0])).ToArray();
         // Column 0 (the name) becomes the header row, so each remaining column becomes one row.
         var transposedRows = Enumerable.Range(1, headers.Length - 1).Select(index =>
             new[] { headers[index] }.Concat(rows.Select(row => row[index])).ToArray()).ToArray();
-        return new(transposedHeaders, transposedRows, lower, upper2, outside);
+        return new(transposedHeaders, transposedRows, lower, upper, outside);
     }
 
     private static int SectionOrder(string kind) => kind switch
