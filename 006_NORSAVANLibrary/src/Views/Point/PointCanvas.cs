@@ -229,8 +229,8 @@ namespace NORSAVAN.Library.Views.Point
             // diagonal.
             if (ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
-                Point iP = new Point(centerX, centerY);
-                dc.DrawLine(new Pen(Brushes.Blue, 1.0), iP.GetPointOnDirection(-45, 150), iP.GetPointOnDirection(135, 150));
+                Point middle = new Point(centerX, centerY);
+                dc.DrawLine(new Pen(Brushes.Blue, 1.0), middle.GetPointOnDirection(-45, 150), middle.GetPointOnDirection(135, 150));
             }
 
             // The top group is drawn before the bottom group, so bottom elements paint over top
@@ -344,15 +344,15 @@ namespace NORSAVAN.Library.Views.Point
             var textToDraw = GetTextToDraw(value, PlanTextBrush);
             
             //start with the orthogonal length due to the circle.
-            var tempC = ArrowOffsetInternal == 0 ? center : center.GetPointOnDirection(angle, CircleRadius);
+            var arrowStart = ArrowOffsetInternal == 0 ? center : center.GetPointOnDirection(angle, CircleRadius);
                 
-            var point2 = tempC.GetPointOnDirection(angle, ArrowLength);
-            // The head sits at point2 and is turned by angle + 90 to lie across the shaft.
-            dc.DrawArrow(_arrowPen, tempC, point2, point2, angle + 90, FillArrow);
+            var arrowEnd = arrowStart.GetPointOnDirection(angle, ArrowLength);
+            // The head sits at arrowEnd and is turned by angle + 90 to lie across the shaft.
+            dc.DrawArrow(_arrowPen, arrowStart, arrowEnd, arrowEnd, angle + 90, FillArrow);
 
             var textPosition = PlaceLabelOnTheSide
-                ? textToDraw.GetTextPositionOnArrowDirection(tempC, point2, center, center2, SmallHorizontalTextOffset, SmallVerticalTextOffset)
-                : textToDraw.GetTextPositionOnArrow(tempC, point2, LeftRightTextOffset, TopBottomTextOffset);
+                ? textToDraw.GetTextPositionOnArrowDirection(arrowStart, arrowEnd, center, center2, SmallHorizontalTextOffset, SmallVerticalTextOffset)
+                : textToDraw.GetTextPositionOnArrow(arrowStart, arrowEnd, LeftRightTextOffset, TopBottomTextOffset);
 
             // The label is rotated to follow the arrow angle.
             dc.InsertText(textToDraw, textPosition, angle);
