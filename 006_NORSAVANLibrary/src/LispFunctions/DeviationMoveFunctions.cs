@@ -149,33 +149,33 @@ public class DeviationMoveFunctions
             // All four arguments are checked before the preview. A failure anywhere closes the
             // session without committing and discards the preview.
             TypedValue[] values = Arguments(arguments, 4);
-            Point3d delta;
+            Point3d point;
 
             if (values[0].Value is Point3d)
             {
-                delta = (Point3d)values[0].Value;
+                point = (Point3d)values[0].Value;
             }
             else
             {
                 throw new ArgumentException("InvalidMoveArguments");
             }
 
-            string block;
+            string firstName;
 
             if (values[1].Value is string)
             {
-                block = (string)values[1].Value;
+                firstName = (string)values[1].Value;
             }
             else
             {
                 throw new ArgumentException("InvalidMoveArguments");
             }
 
-            string text;
+            string secondName;
 
             if (values[2].Value is string)
             {
-                text = (string)values[2].Value;
+                secondName = (string)values[2].Value;
             }
             else
             {
@@ -198,7 +198,7 @@ public class DeviationMoveFunctions
                 throw new ArgumentException("InvalidMoveArguments");
             }
 
-            session.Preview(delta, block, text, movableArrow == 1);
+            session.Preview(point, firstName, secondName, movableArrow == 1);
             // Flushing the queued graphics and then updating the screen shows the preview during
             // the Lisp loop without a regen.
             document.TransactionManager.QueueForGraphicsFlush();
