@@ -550,11 +550,11 @@ namespace NORSAVAN.Library.CadUtils
                                     committed.Center.X - committedCenter.X,
                                     committed.Center.Y - committedCenter.Y,
                                     committed.Center.Z - committedCenter.Z));
-                            Shape2 delta = item.Label.Footprint.Translate(item.Choice.Center - XY(item.Label.Center));
+                            Shape2 plannedFootprint = item.Label.Footprint.Translate(item.Choice.Center - XY(item.Label.Center));
                             // Each committed corner must match the planned footprint within a
                             // hundred-thousandth of the text height.
                             for (int index = 0; index < committed.Footprint.Points.Length; index++)
-                                if ((committed.Footprint.Points[index] - delta.Points[index]).Length > item.Label.Height * 1e-5)
+                                if ((committed.Footprint.Points[index] - plannedFootprint.Points[index]).Length > item.Label.Height * 1e-5)
                                     throw new InvalidOperationException("AnnotationGeometryChanged");
                             // Assert on committed object before leaving MLeader code.
                             if (item.Label.Leader != null)
