@@ -60,7 +60,7 @@ internal static class NanoBlockSetService
         using var transaction=database.TransactionManager.StartTransaction();
         var table=(BlockTable)transaction.GetObject(database.BlockTableId,OpenMode.ForRead);
         var originals=new BlockTableRecord?[plan.Names.Length];var conversions=new BlockTableRecord[plan.Names.Length];
-        var references=new List<(BlockReference Reference,BlockTableRecord Anonymous,ReferenceGeometry Geometry)>();
+        var references=new List<(BlockReference Reference,BlockTableRecord Conversion,ReferenceGeometry Geometry)>();
         for(int i=0;i<plan.Names.Length;i++)
         {
             var ownerName=plan.Names[i];
@@ -117,13 +117,13 @@ internal static class NanoBlockSetService
             }
             conversion.Name=plan.Names[i];
         }
-        foreach(var (reference,anonymous,geometry) in references)
+        foreach(var (reference,conversion,geometry) in references)
         {
             Stage="Commit:Rebind:"+reference.Handle.ToString();
             // The staged copy keeps its own object id after the rename, so each placed instance
             // must be re-pointed to it explicitly; renaming alone would leave instances on the
             // retired original.
-            reference.UpgradeOpen();reference.BlockTableRecord=anonymous.ObjectId;
+            reference.UpgradeOpen();reference.BlockTableRecord=conversion.ObjectId;
             Stage="Commit:ClearAnnotation:"+reference.Handle.ToString();
             ClearAnnotation(reference,transaction);
             foreach(ObjectId attributeId in reference.AttributeCollection)if(!attributeId.IsErased)ClearAnnotation(transaction.GetObject(attributeId,OpenMode.ForWrite),transaction);
@@ -245,7 +245,7 @@ internal static class NanoBlockSetService
         // Children are erased before their dictionary; the entry list is copied first because
         // erasing changes the dictionary while it is enumerated.
         if(owned is DBDictionary dictionary)
-            foreach(ObjectId child in ((DBDictionary)dictionary).Cast<DBDictionaryEntry>().Select(entry=>entry.Value).ToArray())
+            foreach(ObjectId child in dictionary.Cast<DBDictionaryEntry>().Select(entry=>entry.Value).ToArray())
                 if(!child.IsErased)EraseOwned(child,transaction);
         owned.Erase();
     }
