@@ -27,8 +27,7 @@ namespace NORSAVAN.Library.CadUtils
             // Reads the background from the active document's GUI graphics device, so a document
             // must be open.
             GraphicsSystem.Device device = DataProvider.Document.GraphicsManager.GetGUIDevice(new GraphicsKernel());
-            RGBColor displayColor = new(device.BackgroundColor.R, device.BackgroundColor.G, device.BackgroundColor.B);
-            return displayColor;
+            return new RGBColor(device.BackgroundColor.R, device.BackgroundColor.G, device.BackgroundColor.B);
         }
 
         public bool CheckEnableGrid()

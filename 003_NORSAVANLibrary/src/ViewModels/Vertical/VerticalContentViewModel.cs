@@ -559,7 +559,7 @@ namespace NORSAVAN.Library.ViewModels.Vertical
             // If the middle mark is unchecked, the tolerance text is blank, and the stored value
             // is null, the saved value stays null. Otherwise, RetainNumber gets the text, with the
             // stored value as fallback, or 0.01 if none is stored.
-            var profile = new VerticalProfile
+            return new VerticalProfile
             {
                 Factor = Factor.ToDouble(),
                 Precision = Precision,
@@ -593,7 +593,6 @@ namespace NORSAVAN.Library.ViewModels.Vertical
                 PlaceLabelOnTheSide = Convert.ToInt32(_placeLabelOnTheSide),
                 Layer = Layer.GetModel()
             };
-            return profile;
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace NORSAVAN.Library.Views.Vertical
     {
         public static readonly DependencyProperty PrecisionProperty =
             DependencyProperty.Register("Precision", typeof(int), typeof(VerticalCanvas),
-                new FrameworkPropertyMetadata((int) 0) {AffectsRender = true});
+                new FrameworkPropertyMetadata(0) {AffectsRender = true});
 
         public int Precision
         {
@@ -294,8 +294,7 @@ namespace NORSAVAN.Library.Views.Vertical
             // labelEnd lies above labelStart. Rect normalises the two corners, so Top is
             // labelStart.Y minus MarkWidth.
             var labelEnd = new Point(labelStart.X + MarkWidth, labelStart.Y - MarkWidth);
-            var rect = new Rect(labelStart, labelEnd);
-            return rect;
+            return new Rect(labelStart, labelEnd);
         }
 
         private void DrawRightFeatureMark(DrawingContext dc, Rect rect, FormattedText valueText,
@@ -389,8 +388,7 @@ namespace NORSAVAN.Library.Views.Vertical
             }
 
             var labelEnd = new Point(labelStart.X + MarkWidth, labelStart.Y - MarkWidth);
-            var rect = new Rect(labelStart, labelEnd);
-            return rect;
+            return new Rect(labelStart, labelEnd);
         }
 
         private void DrawTopFeatureTopIndex(DrawingContext dc, Point start)
