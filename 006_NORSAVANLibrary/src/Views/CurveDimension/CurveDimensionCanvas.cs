@@ -198,22 +198,22 @@ namespace NORSAVAN.Library.Views.CurveDimension
         {
             // Only the X of the centre argument is used. The vertical extent always comes from
             // ActualHeight.
-            var topY = ActualHeight / 2;
-            var centerFigure = new PathFigure{StartPoint = new Point(center.X, topY - LineHeight*3)};
+            var middleY = ActualHeight / 2;
+            var centerFigure = new PathFigure{StartPoint = new Point(center.X, middleY - LineHeight*3)};
             centerFigure.Segments = new PathSegmentCollection
             {
-                new ArcSegment {Point = new Point(center.X - 10, topY - LineHeight*2), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
-                new ArcSegment {Point = new Point(center.X - 20, topY - LineHeight), Size = new Size(LineHeight + 20, LineHeight + 20)},
-                new ArcSegment {Point = new Point(center.X - 10, topY), Size = new Size(LineHeight + 20, LineHeight + 20)},
-                new ArcSegment {Point = new Point(center.X, topY + LineHeight), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
-                new ArcSegment {Point = new Point(center.X - 10, topY + LineHeight *2), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
-                new ArcSegment {Point = new Point(center.X - 20, topY + LineHeight*3), Size = new Size(LineHeight + 20, LineHeight + 20)},
+                new ArcSegment {Point = new Point(center.X - 10, middleY - LineHeight*2), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
+                new ArcSegment {Point = new Point(center.X - 20, middleY - LineHeight), Size = new Size(LineHeight + 20, LineHeight + 20)},
+                new ArcSegment {Point = new Point(center.X - 10, middleY), Size = new Size(LineHeight + 20, LineHeight + 20)},
+                new ArcSegment {Point = new Point(center.X, middleY + LineHeight), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
+                new ArcSegment {Point = new Point(center.X - 10, middleY + LineHeight *2), Size = new Size(LineHeight + 20, LineHeight + 20), SweepDirection = SweepDirection.Clockwise},
+                new ArcSegment {Point = new Point(center.X - 20, middleY + LineHeight*3), Size = new Size(LineHeight + 20, LineHeight + 20)},
             };
 
-            var grid = new PathGeometry();
-            grid.Figures.Add(centerFigure);
+            var wave = new PathGeometry();
+            wave.Figures.Add(centerFigure);
 
-            dc.DrawGeometry(null, pen, grid);
+            dc.DrawGeometry(null, pen, wave);
         }
         
         private void DrawTarget(DrawingContext dc, double offsetX, double offsetY)
