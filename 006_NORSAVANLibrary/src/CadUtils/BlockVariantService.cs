@@ -299,7 +299,7 @@ namespace NORSAVAN.Library.CadUtils
                     }
                     else if (placement != null)
                     {
-                        var origin = new Point3d(0.0, 0.0, 0.0);
+                        var origin = Point3d.Origin;
                         // Unmatched attributes follow the block origin's own shift between the
                         // captured and current transforms.
                         displacement = origin.TransformBy(transform) - origin.TransformBy(context.Transform);
