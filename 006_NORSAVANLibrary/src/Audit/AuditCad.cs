@@ -332,7 +332,7 @@ namespace NORSAVAN.Library.Audit
             table.IsHeaderSuppressed = false;
             // Row 0 is merged across all columns for the title.
             table.MergeCells(CellRange.Create(table, 0, 0, 0, report.Headers.Length - 1));
-            table.Cells[0, 0].TextString = "Таблица анализа по отклонениям";
+            table.Cells[0, 0].TextString = AuditReport.Title;
             table.Cells[0, 0].TextHeight = height;
             table.Cells[0, 0].Alignment = CellAlignment.MiddleCenter;
             // A single unlimited-width MText is reused to measure each cell's text in that cell's
