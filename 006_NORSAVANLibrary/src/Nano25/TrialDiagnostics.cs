@@ -18,7 +18,7 @@ using RectangleDouble = System.Windows.Rect;
 namespace NORSAVAN.Library.Nano25;
 
 /// <summary>
-/// Manual smoke tests for the first numeric-input slice on nanoCAD .NET.
+/// Manual smoke tests for numeric input on nanoCAD .NET.
 /// They intentionally expose no ribbon or toolbar entry.
 /// </summary>
 public sealed class TrialDiagnostics
