@@ -84,7 +84,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 				.When(() => ShowDeviationMark && DeviationMarkFactor.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
 				.When(() => ShowDeviationMark && !DeviationMarkFactor.TryToDouble(out _), () => "Невозможно привести к числу")
 				.When(() => ShowDeviationMark && DeviationMarkFactor.TryToDouble(out var factor) && factor <= 0, () => "Значение должно быть больше 0");
-			// The text size is checked only for the Altitude object type, the same condition that
+			// The text size is checked only for the PointObjects object type, the same condition that
 			// decides whether GetModel takes it from the screen.
 			AddValidationFor(() => TextSize)
 				.When(() => ActualObjectType == ActualObjectTypeEnum.PointObjects && TextSize.IsNullOrWhiteSpace(), () => "Значение не может быть пустым")
@@ -180,7 +180,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 			set
 			{
 				// Raising HasErrors here is needed because the layer's errors count only for the
-				// Altitude type.
+				// PointObjects type.
 				if (SetProperty(ref _actualObjectType, value))
 				{
 					OnPropertyChanged(() => TextSize);
@@ -425,7 +425,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 		}
 
 		/// <summary>
-		/// Smart placement is unavailable only for a Simple label with text offset turned off.
+		/// Smart placement is unavailable only for a Text label with text offset turned off.
 		/// </summary>
 		public bool IntelligentPlacementAvailable => LabelType != LabelTypeEnum.Text || TextOffsetEnabled;
 
@@ -469,7 +469,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 
 		/// <summary>
 		/// Samples can be edited only while smart placement is active and the object type is
-		/// Altitude.
+		/// PointObjects.
 		/// </summary>
 		private bool CanEditPlacementSamples => IntelligentPlacementActive
 			&& ActualObjectType == ActualObjectTypeEnum.PointObjects;
@@ -582,7 +582,7 @@ namespace NORSAVAN.Library.ViewModels.Altitude
 
 		/// <summary>
 		/// Layer errors block saving only when the layer is actually used, that is, for the
-		/// Altitude type.
+		/// PointObjects type.
 		/// </summary>
 		public override bool HasErrors => base.HasErrors || (ActualObjectType == ActualObjectTypeEnum.PointObjects && Layer.HasErrors);
 

@@ -153,7 +153,7 @@ namespace NORSAVAN.Library.ViewModels.Common
                     () => "Значение должно быть больше или равно 0");
 
             // A design mark is only needed, and only has to be numeric, when the mark type is
-            // Altitude.
+            // FixedValue.
             AddValidationFor(() => DesignMark)
                 .When(
                     () => HasElevationDeviation && DesignMarkType == DesignMarkEnum.FixedValue && DesignMark.IsNullOrWhiteSpace(),

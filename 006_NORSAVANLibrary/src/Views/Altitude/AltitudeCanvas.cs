@@ -270,7 +270,7 @@ namespace NORSAVAN.Library.Views.Altitude
             var designText    = GetTextToDraw($"+{GetValueWithPrecision(5.3, DesignMarkPrecision, DesignMarkFactor)}", DesignMarkBrush);
             var actualText    = GetTextToDraw($"+{GetValueWithPrecision(5.3, ActualMarkPrecision, ActualMarkFactor)}", ActualMarkBrush);
             var zeroTypeChar  = "";
-            // For Equal no prefix is shown; other zero types use the first letter of their
+            // For Zero no prefix is shown; other zero types use the first letter of their
             // description as the sign before the 0.
             if (ZeroType != ZeroTypeEnum.Zero)
             {
@@ -282,7 +282,7 @@ namespace NORSAVAN.Library.Views.Altitude
             // skipped.
             if (DrawExactPointText(dc, center, actualText, designText, deviationText))
             {
-                return; // When label type is point and text displayed directly in point
+                return; // When label type is Text and text displayed directly in point
             }
 
             // Deviation width counts even when the deviation mark is hidden, so the leader line
@@ -326,7 +326,7 @@ namespace NORSAVAN.Library.Views.Altitude
 
             if (DrawExactPointText(dc, center, actualText, designText, deviationText))
             {
-                return; // When label type is point and text displayed directly in point
+                return; // When label type is Text and text displayed directly in point
             }
 
             var labelsWidth = Math.Max(HasDesignMark ? designText.Width : 0, Math.Max(HasActualMark ? actualText.Width : 0, deviationText.Width));
@@ -391,7 +391,7 @@ namespace NORSAVAN.Library.Views.Altitude
 
         private bool DrawExactPointText(DrawingContext dc, Point center, FormattedText actualText, FormattedText designText, FormattedText deviationText)
         {
-            // Applies only to point objects with point labels and text offset turned off; returns
+            // Applies only to PointObjects with Text labels and text offset turned off; returns
             // false so callers draw arrow layout.
             if (ActualObjectType != ActualObjectTypeEnum.PointObjects || LabelType != LabelTypeEnum.Text || TextOffsetEnabled)
             {

@@ -191,7 +191,7 @@ namespace NORSAVAN.Library.Views.Line
 
             FormattedText firstElevation = GetTextToDraw(3.2589754, PlanTextBrush);
 
-            // With side labels at the end, the top edge stops short of the arrow and its label so
+            // With side labels and Inside marks, the top edge stops short of the arrow and its label so
             // they do not overlap; the extra SideOffset gap applies only when an offset is set.
             double maxOffset = PlaceLabelOnTheSide && ArrowMarkLocation == ArrowMarkLocationEnum.Inside ? bottomRight.X - ArrowLength - LeftRightTextOffset - firstElevation.Width - (ArrowOffsetInternal == 0 ? 0 : SideOffset) : bottomRight.X;
             dc.DrawLine(_rectanglePen, new Point(0, topLeft.Y), new Point(maxOffset, topLeft.Y));
@@ -227,8 +227,8 @@ namespace NORSAVAN.Library.Views.Line
         {
             DrawTarget(dc, center.X, center.Y - 2);
             // The arrow origin moves back by the arrow length, or by length plus both side gaps,
-            // so that for End the arrow tip finishes at the corner; Mid and Start draw from the
-            // corner itself.
+            // so that for Inside the arrow tip finishes at the corner; ToThePoint and Outside draw
+            // from the corner itself.
             CreateArrow(dc,
                 center.GetPointOnDirection(0, ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.Inside ? -ArrowLength
                                          : ArrowOffsetInternal == 0 && ArrowMarkLocation == ArrowMarkLocationEnum.ToThePoint ? 0
@@ -256,7 +256,7 @@ namespace NORSAVAN.Library.Views.Line
                     TopBottomTextOffset - 23);
             }
 
-            // The elevation label points left for End and right otherwise, keeping it on the side
+            // The elevation label points left for Inside and right otherwise, keeping it on the side
             // away from the arrow.
             if (ArrowMarkLocation == ArrowMarkLocationEnum.Inside)
             {
@@ -340,7 +340,7 @@ namespace NORSAVAN.Library.Views.Line
             var end = isUp ? start.GetPointOnDirection(180, dimension.Width) : start.GetPointOnDirection(0, dimension.Width);
             var textPosition = new Point(isUp ? end.X : start.X, start.Y - TextAboveLineOffset);
 
-            // The leader lines are drawn only for plan labels; other label types show the text
+            // The leader lines are drawn only for Callout labels; other label types show the text
             // alone.
             if (LabelType == LabelTypeEnum.Callout)
             {

@@ -206,7 +206,7 @@ namespace NORSAVAN.Library.Views.Point
             int centerY = (int)(ActualHeight / 2);
             
             // Tells the background host whether the canvas is shown rotated, which only the
-            // Reverse direction does.
+            // AlongTheUserAxes direction does.
             if (Tag is CanvasBackgroundItem canvasBackgroundItem)
             {
                 if (ArrowDirection == ArrowDirectionEnum.AlongTheUserAxes)
@@ -225,7 +225,7 @@ namespace NORSAVAN.Library.Views.Point
             Point top = new Point(centerX, centerY - (this.CircleRadius + distance));
             Point bottom = new Point(centerX, centerY + (this.CircleRadius + distance));
             
-            // Interior adds a blue guide line through the middle, 150 each way along the -45/135
+            // AlongTheCurve adds a blue guide line through the middle, 150 each way along the -45/135
             // diagonal.
             if (ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
@@ -245,7 +245,7 @@ namespace NORSAVAN.Library.Views.Point
         /// </summary>
         private void DrawTopFeatureV2(DrawingContext dc, Point center)
         {
-            // Reverse and Interior shift the marker 20 along 135 degrees; both SplitLabels
+            // AlongTheUserAxes and AlongTheCurve shift the marker 20 along 135 degrees; both SplitLabels
             // branches move it the same way.
             if (ArrowDirection == ArrowDirectionEnum.AlongTheUserAxes || ArrowDirection == ArrowDirectionEnum.AlongTheCurve)
             {
@@ -360,7 +360,7 @@ namespace NORSAVAN.Library.Views.Point
 
         /// <summary>
         /// Draws the elevation-deviation label at (dx, dy) from the centre, with a leader and
-        /// underline only for the Complete label type.
+        /// underline only for the Callout label type.
         /// </summary>
         private void CreateAltitude(DrawingContext dc, Point center, double dx, double dy, bool reverse, double value)
         {
