@@ -51,11 +51,11 @@ namespace NORSAVAN.Library.CadUtils
                         LayerTable layerTable = dBObject as LayerTable;
                         if(layerTable != null)
                         {
-                            // The record is always constructed but only added to the table when
-                            // the name is new.
-                            LayerTableRecord layerTableRecord = new();
+                            // The record is only constructed and added to the table when the
+                            // name is new.
                             if(!layerTable.Has(layerName))
                             {
+                                LayerTableRecord layerTableRecord = new();
                                 layerTableRecord.IsOff = isOff;
                                 layerTableRecord.Name = layerName;
                                 layerTable.UpgradeOpen();
