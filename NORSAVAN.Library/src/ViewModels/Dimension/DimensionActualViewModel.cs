@@ -276,9 +276,10 @@ public sealed class DimensionActualViewModel : ViewModelBase
             // one stays unchanged.
             var saved = _selected!.Parameters;
             _selected.Parameters = DimensionActualData.Pairs(DimensionActualData.Tree(saved));
-            Capture();
+            var captured = Capture();
             var parameters = _selected.Parameters;
             _selected.Parameters = saved;
+            if (!captured) return;
             if (existing is null)
             {
                 existing = new DimensionActualProfile(ProfileName, parameters);
