@@ -599,8 +599,8 @@ namespace NORSAVAN.Library.Views.Vertical
             var valueText = GetTextToDraw(7.254385, TopBrush);
             var markText = GetIndexTextToDraw(GetShortText(TopIndexValue), TopBrush);
 
-            // 2700 degrees equals 270 modulo 360, assuming DrawArrow applies the angle through
-            // trigonometry.
+            // 2700 degrees equals 180 modulo 360: DrawArrow rotates the upward head by it, so the
+            // head at the start points down, back toward the target.
             DrawSectionArrow(dc, start, 0, vertical: true, headAtEnd: false, headAngle: 2700);
             DrawTopFeatureMark(dc, markRect, valueText, markText);
         }
